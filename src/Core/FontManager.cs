@@ -35,7 +35,7 @@ public sealed class GameFont
         FontManager.Renderer.SpriteBatch = spriteBatch;
         _font.DrawText(FontManager.Renderer, text,
             new System.Numerics.Vector2(position.X, position.Y),
-            new FSColor(color.R, color.G, color.B, color.A));
+            color);
     }
 
     public void DrawString(SpriteBatch spriteBatch, string text, Vector2 position,
@@ -46,7 +46,7 @@ public sealed class GameFont
         FontManager.Renderer.SpriteBatch = spriteBatch;
         _font.DrawText(FontManager.Renderer, text,
             new System.Numerics.Vector2(position.X, position.Y),
-            new FSColor(color.R, color.G, color.B, color.A),
+            color,
             rotation,
             new System.Numerics.Vector2(origin.X, origin.Y),
             new System.Numerics.Vector2(scale, scale),

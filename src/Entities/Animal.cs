@@ -692,7 +692,7 @@ public class Animal
             // The fade goes from 1 to 0 over DeathDuration; after that, ShouldRemove can be true
             // once drops are collected.
             float fade = 1f - (_deathTimer / DeathDuration);
-            tint = new Color(255, 255, 255, (byte)(255 * fade));
+            tint = new Color(255, 255, 255, (int)(255 * fade));
         }
 
         spriteBatch.Draw(texture, drawPos, null, tint, 0f, Vector2.Zero, scale, effects, 0f);

@@ -57,7 +57,7 @@ public static class RecipeRegistry
                         ingredients.Add(new RecipeIngredient(
                             groupId: input.GroupId,
                             groupDisplayName: input.GroupDisplayName,
-                            amount: count));
+                            count: count));
                         continue;
                     }
                     string? inputItemId = ResolveInputItemId(input);

@@ -297,8 +297,8 @@ public class GameWorld
         // Scan all chunks for spawner blocks
         foreach (var chunk in _chunks.Values)
         {
-            for (int localX = 0; localX < Chunk.ChunkWidth; localX++)
-            for (int localY = 0; localY < Chunk.ChunkHeight; localY++)
+            for (int localX = 0; localX < Chunk.Size; localX++)
+            for (int localY = 0; localY < Chunk.Size; localY++)
             {
                 var blockType = chunk.GetBlock(BlockLayer.Back, localX, localY);
                 SpawnerType? spawnerType = blockType switch

@@ -952,7 +952,7 @@ namespace Buildaria.World
                     continue; // Skip if not selected for planting (~9% of surface positions)
 
                 int surfaceY = _surfaceHeightMap[x];
-                ushort surfaceTemp = WorldTemperature.GetZone(surfaceY);
+                TemperatureZone surfaceTemp = WorldTemperature.GetZone(surfaceY);
                 int zoneSnowDepth = WorldTemperature.GetSnowDepth(surfaceTemp);
 
                 // Avoid planting trees directly on submerged water surfaces or exposed ice ponds

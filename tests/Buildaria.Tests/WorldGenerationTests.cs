@@ -1,0 +1,9 @@
+using Buildaria.World;
+
+namespace Buildaria.Tests;
+
+public class WorldGenerationTests
+{
+    [Fact]
+    public void Placeholder() { }
+}
