@@ -620,8 +620,8 @@ public class Game1 : Game
         if (blockType == BlockType.Chest && _chestManager != null)
         {
             // A mined chest spills every stored item at the block, slightly above its lower edge.
-            foreach (var drop in _chestManager.RemoveChest(x, y))
-                _itemDropManager?.Spawn(drop, new Vector2(x + 0.5f, y + 0.3f));
+            foreach (var chestItem in _chestManager.RemoveChest(x, y))
+                _itemDropManager?.Spawn(chestItem, new Vector2(x + 0.5f, y + 0.3f));
         }
 
         if (blockType == BlockType.Beacon)

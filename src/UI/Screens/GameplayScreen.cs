@@ -593,14 +593,14 @@ public class GameplayScreen : Screen
                     camera: Camera3D,
                     blockX: targetX,
                     blockY: targetY,
-                    progress01: currentProgress);
+                    progress: currentProgress);
 
                 MiningOverlay.DrawMiningBar(
                     spriteBatch: spriteBatch,
                     camera: Camera3D,
                     blockX: targetX,
                     blockY: targetY,
-                    progress01: currentProgress,
+                    progress: currentProgress,
                     layer: MiningSystem.MiningLayer);
             }
             bool isStation = frontBlock == BlockType.Air && (IsStationBlock(backBlock) || (backBlock == BlockType.Chest && ChestManager != null && ChestManager.HasChest(_targetBlockX, _targetBlockY)));
@@ -635,7 +635,7 @@ public class GameplayScreen : Screen
                 camera: Camera3D,
                 blockX: _miningTreeX,
                 blockY: _miningTreeY,
-                progress01: treeProgress,
+                progress: treeProgress,
                 layer: BlockLayer.Back);
         }
 

@@ -2,7 +2,6 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Buildaria.UI;
-using Buildaria.UI.Rendering;
 
 namespace Buildaria.UI.Screens;
 

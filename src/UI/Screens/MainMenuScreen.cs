@@ -7,7 +7,6 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using FontStashSharp;
 using Buildaria.UI.Input;
-using Buildaria.Utils;
 
 namespace Buildaria.UI.Screens
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using Buildaria.UI.Components;
 using Buildaria.UI.Controls;
 using Buildaria.UI.Input;
 using Microsoft.Xna.Framework;
