@@ -10,7 +10,7 @@ namespace Buildaria.Core
 {
     public static class SessionManager
     {
-        private const string BaseUrl = "https://www.game-service.example/api/session";
+        private static string BaseUrl => (Environment.GetEnvironmentVariable("BUILDARIA_SERVICE_URL") ?? "https://www.game-service.example") + "/api/session";
         private const string InstallIdFile = "install_id";
         private const int HeartbeatIntervalMs = 60_000;
 

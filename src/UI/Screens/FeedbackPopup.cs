@@ -166,7 +166,7 @@ public sealed class FeedbackPopup : Popup
             // System.Text.Json keeps member names as written.
             var body = JsonSerializer.Serialize(new { type, message });
             var content = new StringContent(body, Encoding.UTF8, "application/json");
-            var response = await _http.PostAsync("https://www.game-feedback.example/api/feedback", content);
+            var response = await _http.PostAsync((Environment.GetEnvironmentVariable("BUILDARIA_SERVICE_URL") ?? "https://www.game-feedback.example") + "/api/feedback", content);
             return response.IsSuccessStatusCode;
         }
         catch
