@@ -65,7 +65,7 @@ public class CharacterAnimationTests
     }
 
     [Fact]
-    public void Jump_raises_the_arms_over_the_head_and_bends_the_legs()
+    public void Jump_raises_the_arms_above_level_and_bends_the_legs()
     {
         var poses = Poses("Jump", 4f, 0.05f, 0.5f);
         Assert.InRange(poses[0].LeftArmRotX, poses[1].LeftArmRotX + 0.1f, -0.1f);

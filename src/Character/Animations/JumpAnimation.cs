@@ -3,8 +3,9 @@ using Microsoft.Xna.Framework;
 namespace Buildaria.Character.Animations;
 
 /// <summary>
-/// In the air: the arms go up over the head and the legs tuck, one forward and one back, easing
-/// in over the first RaiseSeconds and then held.
+/// In the air: the arms swing up past level in front of the face (straight up they would vanish
+/// inside the large head) and the legs tuck, one forward and one back, easing in over the first
+/// RaiseSeconds and then held.
 /// </summary>
 public class JumpAnimation : ICharacterAnimation
 {
