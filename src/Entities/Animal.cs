@@ -776,9 +776,9 @@ public class Animal
         Vector3 feetScreen = vp.Project(feetWorld, camera.ProjectionMatrix, camera.ViewMatrix, Matrix.Identity);
         Vector3 headScreen = vp.Project(headWorld, camera.ProjectionMatrix, camera.ViewMatrix, Matrix.Identity);
 
-        // 1px-per-block * 1024 zoom, but visual width/height kept at least 1 block.
-        int width = (int)((headScreen.X - feetScreen.X) + Width * 1024);
-        int height = (int)((feetScreen.Y - headScreen.Y) + Height * 1024);
+        // The box fills the projected hitbox: feet at its bottom centre, head at its top-right.
+        int width = (int)((headScreen.X - feetScreen.X) * 2);
+        int height = (int)(feetScreen.Y - headScreen.Y);
 
         Color color = Type switch
         {
