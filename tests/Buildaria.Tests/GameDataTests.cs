@@ -7,11 +7,18 @@ namespace Buildaria.Tests;
 /// <summary>Loads the shipped Assets/game.db once, in the order of the game's load steps.</summary>
 public sealed class GameDataFixture
 {
-    public GameDataFixture()
+    public static readonly string AssetsPath = FindAssets();
+
+    private static string FindAssets()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "Assets", "game.db"))) dir = dir.Parent!;
-        GameDatabase.Initialize(Path.Combine(dir.FullName, "Assets"));
+        return Path.Combine(dir.FullName, "Assets");
+    }
+
+    public GameDataFixture()
+    {
+        GameDatabase.Initialize(AssetsPath);
         BlockRegistry.Initialize();
         ItemRegistry.Initialize();
         MaterialGroupRegistry.Initialize();

@@ -1,0 +1,69 @@
+using Buildaria.UI;
+using Buildaria.UI.HUD;
+using Buildaria.UI.Screens;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+
+namespace Buildaria.Tests;
+
+[Collection("GameData")]
+public class ScreenFlowTests(GraphicsFixture graphics) : IClassFixture<GraphicsFixture>
+{
+    /// <summary>Counts its draws, to tell whether the ScreenManager shows the HUD.</summary>
+    private sealed class ProbeHud : HUDElement
+    {
+        public int Draws;
+        public override string Id => "Probe";
+        public override void Update(GameTime gameTime) { }
+        public override void Draw(SpriteBatch spriteBatch, GameTime gameTime) => Draws++;
+    }
+
+    private static readonly GameTime Frame = new(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+
+    [Fact]
+    public void MenusStackAndPopupsOpenAndClose_WithTheHudOnlyOverGameplay()
+    {
+        var manager = new ScreenManager();
+        manager.Initialize(graphics.Device, graphics.Content, GameDataFixture.AssetsPath, () => { });
+        var hud = new ProbeHud();
+        foreach (IScreen screen in new IScreen[] { new MainMenuScreen(), new OptionsScreen(), new GameplayScreen(), new PausePopup(), hud })
+            manager.RegisterScreen(screen);
+        var batch = new SpriteBatch(graphics.Device);
+        void Step()
+        {
+            manager.Update(Frame);
+            hud.Draws = 0;
+            batch.Begin();
+            manager.Draw(batch, Frame);
+            batch.End();
+        }
+
+        manager.SetScreen("MainMenu");
+        Step();
+        Assert.True(manager.IsScreenVisible("MainMenu"));
+        Assert.True(manager.IsGameUpdateBlocked);
+        Assert.Equal(0, hud.Draws);
+
+        manager.PushScreen("Options");
+        Step();
+        Assert.True(manager.IsScreenVisible("Options") && manager.IsScreenVisible("MainMenu"));
+        manager.PopScreen();
+        Step();
+        Step();
+        Assert.False(manager.IsScreenVisible("Options"));
+
+        manager.SetScreen("Gameplay");
+        Step();
+        Step();
+        Assert.False(manager.IsScreenVisible("MainMenu"));
+        Assert.True(manager.IsScreenVisible("Gameplay"));
+        Assert.Equal(1, hud.Draws);
+
+        manager.ShowPopup("PausePopup");
+        Assert.True(manager.HasBlockingPopup);
+        manager.ClosePopup("PausePopup");
+        Step();
+        Assert.False(manager.HasBlockingPopup);
+        Assert.False(manager.IsScreenVisible("PausePopup"));
+    }
+}
