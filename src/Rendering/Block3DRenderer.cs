@@ -346,7 +346,7 @@ public class Block3DRenderer
         
         // Separate layers onto distinct Z planes.
         float ghostZ = layer == BlockLayer.Wall ? -2f
-                     : layer == BlockLayer.Front ? -1f
+                     : layer == BlockLayer.Back ? -1f
                      : 0f;
 
         _effect.TextureEnabled = true;
