@@ -104,7 +104,7 @@ namespace Buildaria.UI.Screens
             // clicks land on a different spot from where the buttons are drawn. Example: content
             // width 380 gives totalW 232 and startX content.X + 74.
             var content = GetContentBounds();
-            int btnY = content.Y + 68;
+            int btnY = content.Y + 88;
             int btnW = 110;
             int btnH = 34;
             int gap = 12;
@@ -162,8 +162,7 @@ namespace Buildaria.UI.Screens
 
             _nameBox.Bounds = new Rectangle(cx, y, cw, 32);
             _nameBox.Draw(spriteBatch, PixelTexture, Font, alpha);
-            // 20 + 20 + 48 puts the buttons at content.Y + 88, which is not the +68 used by
-            // HandlePopupInput, so the clickable and drawn button positions are not the same.
+            // 20 + 20 + 48 puts the buttons at content.Y + 88, the same as HandlePopupInput.
             y += 48; // text box height (32) + 16 gap
 
             // Buttons
