@@ -297,11 +297,10 @@ namespace Buildaria.UI.Screens
                             else
                             {
                                 // For items that cannot stack, the held item and the slot item
-                                // trade places. The picked-up item then counts as coming from this
-                                // slot, so OnExit would put it back here.
+                                // trade places. The picked-up item keeps the slot the first pick
+                                // left empty, so OnExit puts it back there.
                                 _inventory.SetSlot(slotIndex, _heldItem);
                                 _heldItem = target;
-                                _heldSlot = slotIndex;
                             }
                         }
                     }
@@ -528,6 +527,7 @@ namespace Buildaria.UI.Screens
 
         private void DrawFooter(SpriteBatch spriteBatch, Rectangle contentBounds, float alpha)
         {
+            UpdateFooterLayout(contentBounds);
             MouseState mouse = Mouse.GetState();
 
             // --- Trash slot ---
