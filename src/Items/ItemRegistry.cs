@@ -71,7 +71,7 @@ public static class ItemRegistry
 
     public static Item CreateBlockItem(BlockType blockType, int count = 1)
     {
-        var def = GetBlockDefinition(blockType);
+        var def = GetDefinition(BlockItemId(blockType));
         var item = new Item(def.Id, def.Type, def.Name, def.MaxStack, def.HitDamage, def.AttackDamage, def.SwingCooldown, def.PlaceBlock, def.FoodValue);
         item.StackSize = Math.Clamp(count, 1, item.MaxStackSize);
         return item;
