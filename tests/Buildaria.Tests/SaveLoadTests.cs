@@ -1,11 +1,9 @@
 using Buildaria.Core;
 using Buildaria.Items;
 using Buildaria.UI;
-using Buildaria.UI.Input;
 using Buildaria.UI.Screens;
 using Buildaria.World;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Input;
 
 namespace Buildaria.Tests;
 
@@ -13,13 +11,7 @@ namespace Buildaria.Tests;
 public class SaveLoadTests
 {
     /// <summary>Hands the screen one frame in which the left button goes down at the point.</summary>
-    internal static void Click(IScreen screen, Point at)
-    {
-        var input = new InputState();
-        typeof(InputState).GetProperty("CurrentMouse")!.SetValue(input,
-            new MouseState(at.X, at.Y, 0, ButtonState.Pressed, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
-        screen.HandleInput(input, new GameTime());
-    }
+    internal static void Click(IScreen screen, Point at) => screen.HandleInput(UiInput.Press(at.X, at.Y), new GameTime());
 
     [Fact]
     public void SavedWorld_LoadsBackWithPositionBlocksInventoryChestsStationsTreesLaddersLanternsAndBeacons()
