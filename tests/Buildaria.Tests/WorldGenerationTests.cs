@@ -77,4 +77,23 @@ public class WorldGenerationTests
                     Assert.Equal(a.GetBlock(layer, x, y), b.GetBlock(layer, x, y));
         Assert.Equal(treesA.Trees.Select(t => (t.X, t.Y, t.Type)), treesB.Trees.Select(t => (t.X, t.Y, t.Type)));
     }
+
+    [Fact]
+    public void EveryTreeTemplate_StandsOnItsTrunk_WithBlocksInsideTheTreeRanges()
+    {
+        foreach (var type in Enum.GetValues<TreeType>())
+        {
+            byte[,] template = TreeTemplates.Get(type);
+            int rows = template.GetLength(0), cols = template.GetLength(1);
+            Assert.Equal(BlockType.TreeTrunk, TreeTemplates.GetBlockType(type, template[rows - 1, cols / 2]));
+            foreach (byte cell in template)
+            {
+                if (cell == 0) continue;
+                BlockType block = TreeTemplates.GetBlockType(type, cell);
+                Assert.True(BlockTypeHelpers.IsTreeBlock(block));
+                Assert.Equal(block != BlockType.TreeTrunk, BlockTypeHelpers.IsLeafBlock(block));
+            }
+            Assert.True(BlockTypeHelpers.IsWoodProduct(TreeTemplates.GetLogType(type)));
+        }
+    }
 }
