@@ -1,4 +1,5 @@
 using Buildaria.Core;
+using Buildaria.UI;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
@@ -26,6 +27,24 @@ public sealed class GraphicsFixture : IDisposable
     {
         ((IGraphicsDeviceManager)_host.Manager).CreateDevice();
         FontManager.Load(Device, GameDataFixture.AssetsPath);
+    }
+
+    /// <summary>A ScreenManager on this device with the screens registered, as Game1 sets it up.</summary>
+    public ScreenManager Screens(string assetsPath, params IScreen[] screens)
+    {
+        var manager = new ScreenManager();
+        manager.Initialize(Device, Content, assetsPath, () => { });
+        foreach (var screen in screens) manager.RegisterScreen(screen);
+        return manager;
+    }
+
+    /// <summary>Draws the screen once in a batch of its own (buttons take their bounds while drawing).</summary>
+    public void Draw(IScreen screen)
+    {
+        var batch = new SpriteBatch(Device);
+        batch.Begin();
+        screen.Draw(batch, UiInput.Frame);
+        batch.End();
     }
 
     public void Dispose() => _host.Dispose();

@@ -37,21 +37,11 @@ public class InGamePanelTests(GraphicsFixture graphics) : IClassFixture<Graphics
     /// <summary>Shows the screen through a ScreenManager as Game1 does, lets it finish its transition and draws it once (buttons take their bounds while drawing).</summary>
     private T Open<T>(T screen, ScreenTransitionArgs? args = null) where T : Screen
     {
-        var manager = new ScreenManager();
-        manager.Initialize(graphics.Device, graphics.Content, GameDataFixture.AssetsPath, () => { });
-        manager.RegisterScreen(screen);
+        var manager = graphics.Screens(GameDataFixture.AssetsPath, screen);
         manager.PushScreen(screen.Id, args);
         manager.Update(UiInput.Frame);
-        Draw(screen);
+        graphics.Draw(screen);
         return screen;
-    }
-
-    private void Draw(Screen screen)
-    {
-        var batch = new SpriteBatch(graphics.Device);
-        batch.Begin();
-        screen.Draw(batch, UiInput.Frame);
-        batch.End();
     }
 
     [Fact]
@@ -64,12 +54,12 @@ public class InGamePanelTests(GraphicsFixture graphics) : IClassFixture<Graphics
         int x = W - 360;
 
         panel.HandleInput(UiInput.Press(x + 100, 40 + 8 + 28 + 14), UiInput.Frame);  // the Pine Log row
-        Draw(panel);
+        graphics.Draw(panel);
         panel.HandleInput(UiInput.Press(x + 60, H - 30), UiInput.Frame);  // Buy
         Assert.Equal((1, 247), (inventory.CountItem("PineLog"), CharacterProfile.Load(dir).Coins));
 
         profile.Coins = 2;
-        Draw(panel);
+        graphics.Draw(panel);
         panel.HandleInput(UiInput.Press(x + 60, H - 30), UiInput.Frame);
         Assert.Equal((1, 2), (inventory.CountItem("PineLog"), profile.Coins));
     }

@@ -15,14 +15,6 @@ public class MenuTests(GraphicsFixture graphics) : IClassFixture<GraphicsFixture
 
     private static T Field<T>(object screen, string name) => (T)screen.GetType().GetField(name, Flags)!.GetValue(screen)!;
 
-    private ScreenManager Manager(string assetsPath, IScreen screen)
-    {
-        var manager = new ScreenManager();
-        manager.Initialize(graphics.Device, graphics.Content, assetsPath, () => { });
-        manager.RegisterScreen(screen);
-        return manager;
-    }
-
     [Theory]
     [InlineData("   ", "a!b 1-", "New World", "ab 1", null)]
     [InlineData(" Taken ", "seed", null, null, "A world with that name already exists.")]
@@ -34,16 +26,13 @@ public class MenuTests(GraphicsFixture graphics) : IClassFixture<GraphicsFixture
         var popup = new NewGamePopup();
         (string, string)? created = null;
         popup.OnCreateWorld += (n, s) => created = (n, s);
-        Manager(GameDataFixture.AssetsPath, popup).ShowPopup(popup.Id, new ScreenTransitionArgs().Set("savesPath", saves));
+        graphics.Screens(GameDataFixture.AssetsPath, popup).ShowPopup(popup.Id, new ScreenTransitionArgs().Set("savesPath", saves));
         Field<UITextBox>(popup, "_nameBox").Text = name;
         var seedBox = Field<UITextBox>(popup, "_seedBox");
         seedBox.Text = "";
         foreach (char c in typedSeed)
             typeof(UITextBox).GetMethod("OnTextInput", Flags)!.Invoke(seedBox, [null, new TextInputEventArgs(c)]);
-        var batch = new SpriteBatch(graphics.Device);
-        batch.Begin();
-        popup.Draw(batch, new GameTime());
-        batch.End();
+        graphics.Draw(popup);
 
         SaveLoadTests.Click(popup, Field<UIButton>(popup, "_createButton").Bounds.Center);
 
@@ -66,7 +55,7 @@ public class MenuTests(GraphicsFixture graphics) : IClassFixture<GraphicsFixture
         screen.OnSkinChanged += s => events.Add(s);
         screen.OnTexturePackChanged += p => events.Add(p);
         screen.OnApplyAndRestart += () => events.Add("restart");
-        Manager(assets, screen);
+        graphics.Screens(assets, screen);
         try
         {
             screen.OnEnter(new ScreenTransitionArgs());

@@ -20,7 +20,7 @@ namespace Buildaria.Tests;
 public class PlayTests(GraphicsFixture graphics) : IClassFixture<GraphicsFixture>
 {
     private const ButtonState Down = ButtonState.Pressed;
-    private readonly ScreenManager _screens = new();
+    private ScreenManager _screens = null!;
     private SpriteBatch? _batch;
     private int _wheel;
 
@@ -42,8 +42,7 @@ public class PlayTests(GraphicsFixture graphics) : IClassFixture<GraphicsFixture
     private void Register(params IScreen[] screens)
     {
         IconCache.Load(graphics.Device, GameDataFixture.AssetsPath);
-        _screens.Initialize(graphics.Device, graphics.Content, GameDataFixture.AssetsPath, () => { });
-        foreach (var screen in screens) _screens.RegisterScreen(screen);
+        _screens = graphics.Screens(GameDataFixture.AssetsPath, screens);
         _batch = new SpriteBatch(graphics.Device);
     }
 

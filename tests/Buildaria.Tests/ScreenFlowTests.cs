@@ -23,11 +23,8 @@ public class ScreenFlowTests(GraphicsFixture graphics) : IClassFixture<GraphicsF
     [Fact]
     public void MenusStackAndPopupsOpenAndClose_WithTheHudOnlyOverGameplay()
     {
-        var manager = new ScreenManager();
-        manager.Initialize(graphics.Device, graphics.Content, GameDataFixture.AssetsPath, () => { });
         var hud = new ProbeHud();
-        foreach (IScreen screen in new IScreen[] { new MainMenuScreen(), new OptionsScreen(), new GameplayScreen(), new PausePopup(), hud })
-            manager.RegisterScreen(screen);
+        var manager = graphics.Screens(GameDataFixture.AssetsPath, new MainMenuScreen(), new OptionsScreen(), new GameplayScreen(), new PausePopup(), hud);
         var batch = new SpriteBatch(graphics.Device);
         void Step()
         {
