@@ -479,6 +479,8 @@ public class Game1 : Game
             _inventory.SetSlot(1, ItemRegistry.CreateItem("InferniumPickaxe"));
             _inventory.SetSlot(2, ItemRegistry.CreateItem("CoalChunk", 99));
             _inventory.SetSlot(3, ItemRegistry.CreateItem("Lantern", 99));
+            _inventory.SetSlot(4, ItemRegistry.CreateItem("Ladder", 99));
+            _inventory.SetSlot(5, ItemRegistry.CreateItem("Beacon", 99));
             // Each gem name becomes a lantern item id by prefixing "Lantern", for example "Ruby"
             // gives "LanternRuby".
             foreach (var gem in new[]
@@ -487,8 +489,6 @@ public class Game1 : Game
                 "Sapphire", "Ruby", "Diamond", "Opal", "Aurorite", "Soulstone"
             })
                 _inventory.AddItem(ItemRegistry.CreateItem("Lantern" + gem, 99));
-            _inventory.SetSlot(4, ItemRegistry.CreateItem("Ladder", 99));
-            _inventory.SetSlot(5, ItemRegistry.CreateItem("Beacon", 99));
             foreach (var kvp in BlockRegistry.All)
                 if (kvp.Value.IsPlayerPlaceable)
                     _inventory.AddItem(ItemRegistry.CreateBlockItem(kvp.Key, 99));
@@ -958,6 +958,14 @@ public class Game1 : Game
             var gs = _screenManager.GetScreen<GameplayScreen>("Gameplay");
             if (gs != null) gs.ShowHitbox = _showHitbox;
         }
+
+        // F5: Toggle lighting
+        if (IsKeyPressed(currentKeyboard, Keys.F5) && _worldRenderer3D != null)
+            _worldRenderer3D.LightingEnabled = !_worldRenderer3D.LightingEnabled;
+
+        // F6: Toggle sun
+        if (IsKeyPressed(currentKeyboard, Keys.F6) && _worldRenderer3D != null)
+            _worldRenderer3D.SunLightEnabled = !_worldRenderer3D.SunLightEnabled;
 
         // F7: Toggle sun freeze
         if (IsKeyPressed(currentKeyboard, Keys.F7))
