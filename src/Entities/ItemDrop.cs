@@ -230,7 +230,7 @@ namespace Buildaria.Entities
         /// Block items use the block icon cache and other items use the item icon cache by ID;
         /// anything missing is skipped when drawing.
         /// </summary>
-        private Texture2D? GetIcon(Item? item)
+        internal static Texture2D? GetIcon(Item? item)
         {
             if (item == null) return null;
             if (item.Type == ItemType.Block && item.BlockType.HasValue)

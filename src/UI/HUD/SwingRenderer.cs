@@ -1,4 +1,3 @@
-using Buildaria.Core;
 using Buildaria.Entities;
 using Buildaria.Items;
 using Buildaria.Rendering;
@@ -92,7 +91,7 @@ public class SwingRenderer
         Vector3 screen = spriteBatch.GraphicsDevice.Viewport.Project(world, camera.ProjectionMatrix, camera.ViewMatrix, Matrix.Identity);
         var pivot = new Vector2(screen.X, screen.Y);
 
-        Texture2D? icon = GetIcon(_item);
+        Texture2D? icon = ItemDropManager.GetIcon(_item);
         if (icon != null)
         {
             // Pivots on the icon's bottom centre, mirrored for a leftward swing.
@@ -107,22 +106,5 @@ public class SwingRenderer
             spriteBatch.Draw(_pixel!, pivot, null, SkinColor, rotation,
                 new Vector2(0.5f, 3f), HandSize * camera.PixelsPerBlock, SpriteEffects.None, 0f);
         }
-    }
-
-    /// <summary>
-    /// Looks the icon up as ToolbarHUD does: blocks by block type, everything else by item ID.
-    /// Null for an empty hand or an item without an icon.
-    /// </summary>
-    private static Texture2D? GetIcon(Item? item)
-    {
-        if (item == null)
-            return null;
-
-        Texture2D? icon;
-        if (item.Type == ItemType.Block && item.BlockType.HasValue)
-            IconCache.BlockIcons.TryGetValue(item.BlockType.Value, out icon);
-        else
-            IconCache.ItemIcons.TryGetValue(item.ItemId, out icon);
-        return icon;
     }
 }
