@@ -152,7 +152,7 @@ public static class GameSettings {
         }
         public bool AutoSaveEnabled {
             get; set;
-        }
+        } = true;
         public int AutoSaveIntervalSeconds {
             get; set;
         } = 30;

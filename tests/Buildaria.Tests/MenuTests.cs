@@ -93,6 +93,11 @@ public class MenuTests(GraphicsFixture graphics) : IClassFixture<GraphicsFixture
         File.WriteAllText(path, File.ReadAllText(path).Replace("42", "500"));
         GameSettings.Load(path);
         Assert.Equal(99, GameSettings.AutoSaveIntervalSeconds);
+
+        // An older file without the autosave key keeps autosave on.
+        File.WriteAllText(path, """{"AutoSaveIntervalSeconds":30}""");
+        GameSettings.Load(path);
+        Assert.True(GameSettings.AutoSaveEnabled);
         (GameSettings.AutoSaveEnabled, GameSettings.AutoSaveIntervalSeconds, GameSettings.TextureQuality, GameSettings.MusicVolume) = (true, 30, 2, 0.25f);
     }
 }
