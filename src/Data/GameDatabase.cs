@@ -158,20 +158,21 @@ public static class GameDatabase
         using (var cmd = _connection!.CreateCommand())
         {
             cmd.CommandText = @"
-                SELECT r.id, s.name, o.name, r.output_count, r.time
+                SELECT r.id, s.name, o.name, r.output_count, r.time, o.type
                 FROM recipes r
                 JOIN items s ON s.id = r.station_id
                 JOIN items o ON o.id = r.output_item_id";
             using var reader = cmd.ExecuteReader();
             while (reader.Read())
             {
-                // OutputBlock is always null here, and Inputs starts empty and is filled by the
-                // next query.
+                // Block and Station outputs go in OutputBlock, anything else in OutputItem, as
+                // for inputs below; Inputs starts empty and is filled by the next query.
+                var isBlock = reader.GetString(5) == "Block" || reader.GetString(5) == "Station";
                 var recipe = new RecipeRecord
                 {
                     Station = reader.GetString(1),
-                    OutputItem = reader.GetString(2),
-                    OutputBlock = null,
+                    OutputItem = isBlock ? null : reader.GetString(2),
+                    OutputBlock = isBlock ? reader.GetString(2) : null,
                     OutputCount = reader.GetInt32(3),
                     Time = (float)reader.GetDouble(4),
                     Inputs = [],

@@ -9,7 +9,7 @@ public class RecipeRecord
     /// Item name of the station the recipe is crafted at.
     /// </summary>
     public string Station;
-    public string OutputItem;
+    public string? OutputItem;
     public string? OutputBlock;
     public int OutputCount;
     public float Time;

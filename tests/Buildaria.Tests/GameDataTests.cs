@@ -111,6 +111,8 @@ public class GameDataTests
             }
         }
         Assert.Contains(recipes.SelectMany(r => r.Inputs), i => i.IsGroup);
+        // Station and block outputs are read as blocks, like station and block inputs.
+        Assert.Contains(GameDatabase.QueryRecipes(), r => (r.OutputItem, r.OutputBlock) == (null, "ToolBench"));
     }
 
     [Fact]
