@@ -181,7 +181,8 @@ public class Animal
         if (State == AnimalState.Dead)
         {
             _deathTimer += deltaTime;
-            // Don't update position or move on death
+            // Don't update position or move on death; only the Dying animation plays on
+            UpdateAnimation(deltaTime);
             return;
         }
 
@@ -241,9 +242,8 @@ public class Animal
                 break;
         }
 
-        // Velocity.Y is zeroed on the ground after the state update, so a -8 jump set this frame
-        // is cancelled if CheckGrounded reported ground; the jump only survives when already
-        // airborne.
+        // A downward Velocity.Y is zeroed on the ground after the state update; an upward one,
+        // such as a -8 jump set this frame, is kept.
         if (!_isFlying)
         {
             // Gravity is always applied so animals always fall down, even while idle /
@@ -254,7 +254,7 @@ public class Animal
                 newVelY += Gravity * deltaTime;
                 newVelY = Math.Min(newVelY, MaxFallSpeed);
             }
-            else
+            else if (newVelY > 0f)
             {
                 newVelY = 0f;
             }
@@ -350,6 +350,7 @@ public class Animal
                     // Mid-air and still facing a wall — steer the other way so we don't
                     // keep pushing into the block or floating up.
                     _direction *= -1;
+                    Velocity = new Vector2(_direction * _fleeSpeed, Velocity.Y);
                 }
             }
         }

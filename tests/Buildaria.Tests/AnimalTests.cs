@@ -48,4 +48,16 @@ public class AnimalTests
         animal.Update(0.02f, new Vector2(30 + distance, 20));
         Assert.Equal((state, health), (animal.State, stats.Health));
     }
+
+    [Fact]
+    public void A_fleeing_animal_jumps_a_one_block_wall()
+    {
+        var world = new GameWorld(1, 1, 19);
+        world.SetChunk(new Chunk(0, 0));
+        for (int x = 0; x < Chunk.Size; x++) world.SetBlock(BlockLayer.Front, x, 12, BlockType.Dirt);
+        world.SetBlock(BlockLayer.Front, 9, 11, BlockType.Dirt);
+        var deer = new Animal(AnimalType.Deer, new Vector2(6, 11), world);
+        for (int i = 0; i < 90; i++) deer.Update(1 / 60f, new Vector2(3, 11));
+        Assert.True(deer.Position.X > 10);
+    }
 }
