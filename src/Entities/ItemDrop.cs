@@ -209,9 +209,9 @@ namespace Buildaria.Entities
                 // Projects the drop's edges to screen pixels to size the icon, never smaller than
                 // 10 pixels.
                 float drawSize = MathF.Max(10f, MathF.Min(w, h));
-                // Because rotation is about the texture centre, this offset keeps the icon centred
-                // on the projected top-left point.
-                var origin = new Vector2(p0.X - drawSize / 2f, p0.Y - drawSize / 2f);
+                // Because rotation is about the texture centre, the destination is the drop's
+                // projected centre, so the icon is centred on the drop.
+                var origin = new Vector2(p0.X + w / 2f, p0.Y + h / 2f);
                 var dest = new Rectangle((int)origin.X, (int)origin.Y, (int)drawSize, (int)drawSize);
 
                 spriteBatch.Draw(

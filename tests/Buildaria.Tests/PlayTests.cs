@@ -355,5 +355,25 @@ public class PlayTests(GraphicsFixture graphics) : IClassFixture<GraphicsFixture
         Assert.Equal((coins + 4, 0, 0), (profile.Coins, inventory.CountItem("Coin"), inventory.CountItem("CoalChunk")));
         Run(11.5f);
         Assert.Equal(3, inventory.CountItem("CoalChunk"));
+
+        // A drop's icon is drawn over the drop: it covers the drop's projected centre.
+        Register();
+        var icon = new Texture2D(graphics.Device, 1, 1);
+        icon.SetData([Color.White]);
+        IconCache.ItemIcons["Fish"] = icon;
+        drops.Spawn(Make("Fish"), new Vector2(8f, 6f));
+        var camera = new Camera3D(64, 64);
+        camera.SnapTo(8f, 6f);
+        using var target = new RenderTarget2D(graphics.Device, 64, 64);
+        graphics.Device.SetRenderTarget(target);
+        graphics.Device.Clear(Color.Black);
+        _batch!.Begin();
+        drops.Draw(_batch, camera);
+        _batch.End();
+        graphics.Device.SetRenderTarget(null);
+        var centre = new Viewport(0, 0, 64, 64).Project(new Vector3(8.175f, -6.175f, 0.7f), camera.ProjectionMatrix, camera.ViewMatrix, Matrix.Identity);
+        var pixels = new Color[64 * 64];
+        target.GetData(pixels);
+        Assert.Equal(Color.White, pixels[(int)centre.Y * 64 + (int)centre.X]);
     }
 }
