@@ -599,8 +599,10 @@ public class Game1 : Game
         if (_playerStats != null)
             _playerStats.OnDamaged += () => _audioManager?.PlaySfx("hit", 0.06f);
 
-        // Play pause open/close SFX when opening or closing any popup (inventory, station, beacon, pause)
-        _screenManager.OnPopupToggled += () => _audioManager?.PlaySfx("ui_toggle", 0.04f);
+        // Play pause open/close SFX when opening or closing any popup (inventory, station, beacon, pause);
+        // removed first so a later game does not add it again
+        _screenManager.OnPopupToggled -= PlayPopupToggleSfx;
+        _screenManager.OnPopupToggled += PlayPopupToggleSfx;
 
         _screenManager.SetScreen("Gameplay");
         _autoSaveTimer = 0f;
@@ -745,6 +747,8 @@ public class Game1 : Game
         _blockBreakEffect?.SpawnBreakEffect(x, y, blockType);
         _hasUnsavedChanges = true;
     }
+
+    private void PlayPopupToggleSfx() => _audioManager?.PlaySfx("ui_toggle", 0.04f);
 
     private void PlayMiningSfx(BlockType blockType)
     {
@@ -1338,16 +1342,15 @@ public class Game1 : Game
             return;
 
         // Only one save runs at a time: the flag goes 0 to 1 here and back to 0 in the finally
-        // block of the worker task, so a second request while a save is writing returns at once
-        // and is dropped rather than queued.
+        // block below, so a second request while a save is writing returns at once and is
+        // dropped rather than queued.
         if (Interlocked.CompareExchange(ref _saveInProgress, 1, 0) != 0)
             return; // already saving
 
         if (string.IsNullOrWhiteSpace(_currentSaveName))
             _currentSaveName = $"World_{_world.Seed}";
 
-        // Fields are copied into locals before the task starts so the background save keeps the
-        // objects of this world even if a new game or load replaces the fields while it runs.
+        // Fields are copied into locals, which the save below writes.
         var world = _world;
         var inventory = _inventory;
         var playerPos = _player.Position;
@@ -1357,24 +1360,24 @@ public class Game1 : Game
         var oreRegrowthManager = _oreRegrowthManager;
         var treeManager = _treeManager;
 
-        // The save runs off the game thread; an exception inside it is not caught here, only the
-        // in-progress flag is reset by the finally block.
-        Task.Run(() =>
+        // The save runs on the game thread, so nothing it writes changes while it is written and
+        // no change is made between the save and clearing the flag; a failed save is reported
+        // and leaves the changes marked unsaved.
+        try
         {
-            try
-            {
-                GameSaveManager.Save(_savesPath, saveName!, world, inventory, playerPos, chestManager, stationQueueManager, oreRegrowthManager, treeManager, _treeRegrowthManager, _beaconManager);
-                _characterProfile?.Save();
-                // This is set from the worker thread, so a change made during the save can be
-                // cleared here and will only be written by the next save.
-                _hasUnsavedChanges = false;
-                Console.WriteLine("Saved game: " + saveName);
-            }
-            finally
-            {
-                Interlocked.Exchange(ref _saveInProgress, 0);
-            }
-        });
+            GameSaveManager.Save(_savesPath, saveName!, world, inventory, playerPos, chestManager, stationQueueManager, oreRegrowthManager, treeManager, _treeRegrowthManager, _beaconManager);
+            _characterProfile?.Save();
+            _hasUnsavedChanges = false;
+            Console.WriteLine("Saved game: " + saveName);
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine("Save failed: " + ex.Message);
+        }
+        finally
+        {
+            Interlocked.Exchange(ref _saveInProgress, 0);
+        }
     }
 
     private void SaveScreenshot(Color[] data, int w, int h)
