@@ -360,8 +360,8 @@ namespace Buildaria.World
         }
 
         /// <summary>
-        /// Veins are random walks of size steps. Steps that leave the world place nothing, but the
-        /// walk keeps moving and may come back in.
+        /// Veins are random walks of size steps. Steps that leave the world or reach the sky above
+        /// the surface place nothing, but the walk keeps moving and may come back in.
         /// </summary>
         private void PlaceVein(GameWorld world, BlockType type, int startX, int startY, int size, Random random)
         {
@@ -370,7 +370,7 @@ namespace Buildaria.World
             // Size could represent max crawl steps
             for (int i = 0; i < size; i++)
             {
-                if (currentX >= 0 && currentX < _worldWidth && currentY >= 0 && currentY < _worldHeight)
+                if (currentX >= 0 && currentX < _worldWidth && currentY >= 0 && currentY < _worldHeight && currentY >= GetSurfaceHeight(currentX))
                 {
                     // Always place in Front layer for mining
                     world.SetBlock(BlockLayer.Front, currentX, currentY, type);
@@ -389,7 +389,7 @@ namespace Buildaria.World
                         int dualX = currentX + dualOffsetX;
                         int dualY = currentY + dualOffsetY;
 
-                        if (dualX >= 0 && dualX < _worldWidth && dualY >= 0 && dualY < _worldHeight)
+                        if (dualX >= 0 && dualX < _worldWidth && dualY >= 0 && dualY < _worldHeight && dualY >= GetSurfaceHeight(dualX))
                         {
                             world.SetBlock(BlockLayer.Front, dualX, dualY, type);
                             world.SetBlock(BlockLayer.Back, dualX, dualY, type);

@@ -52,6 +52,12 @@ public class WorldGenerationTests
             x => world.GetBlock(BlockLayer.Front, x, world.GetSurfaceY(x) + 20) == BlockType.Air);
         Assert.True(counts.GetValueOrDefault(BlockType.CoalOre) + counts.GetValueOrDefault(BlockType.IronOre) > 0);
         Assert.Contains(counts.Keys, b => b.ToString().EndsWith("Gem"));
+        // Ore and gem veins stay below the terrain's surface, out of the sky.
+        var terrain = new GameWorld(12345, null, 19);
+        terrain.Generate();
+        for (int x = 0; x < world.WidthInBlocks; x++)
+            for (int y = 0; y < terrain.GetSurfaceY(x); y++)
+                Assert.DoesNotMatch("(Ore|Gem)$", world.GetBlock(BlockLayer.Front, x, y).ToString());
 
         Assert.NotEmpty(trees.Trees);
         foreach (var tree in trees.Trees.Take(20))
