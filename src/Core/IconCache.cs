@@ -26,10 +26,13 @@ public static class IconCache {
     }
 
     /// <summary>
-    /// Rebuilds both dictionaries on every call, dropping earlier textures without disposing them;
-    /// item keys ignore case.
+    /// Rebuilds both dictionaries on every call, disposing the earlier textures first; item keys
+    /// ignore case.
     /// </summary>
     public static void Load(GraphicsDevice graphicsDevice, string assetsPath, System.Action onProgress = null) {
+        foreach (var texture in (ItemIcons?.Values ?? Enumerable.Empty<Texture2D>()).Concat(BlockIcons?.Values ?? Enumerable.Empty<Texture2D>())) {
+            texture.Dispose();
+        }
         ItemIcons = new Dictionary<string, Texture2D>(System.StringComparer.OrdinalIgnoreCase);
         BlockIcons = new Dictionary<BlockType, Texture2D>();
 

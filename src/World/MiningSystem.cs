@@ -107,7 +107,7 @@ namespace Buildaria.World
                 return;
 
             // If switching to a different block, reset progress
-            if (!_isMining || _miningX != blockX || _miningY != blockY)
+            if (!_isMining || _miningX != blockX || _miningY != blockY || _miningLayer != layer || _miningBlockType != bt)
             {
                 // Progress is not reset here despite the target change; damage lives per cell in
                 // the world, so returning to a half-mined block resumes from its stored damage.
