@@ -168,7 +168,8 @@ namespace Buildaria.Rendering
             var outlineColor = new Color(180, 140, 100); // Hand outline
             var fingerColumns = new int[] { 4, 6, 8, 11 };
             
-            // Fingers — four two-pixel-wide columns at y=1-4
+            // Fingers — four two-pixel-wide columns at y=1-4; an outline never covers the fill of
+            // a neighbouring finger
             for (int row = 0; row < 4; row++)
             {
                 int y = row + 1;
@@ -176,7 +177,8 @@ namespace Buildaria.Rendering
                 {
                     SetPixel(data, size, fx, y, skinColor);
                     SetPixel(data, size, fx + 1, y, skinColor);
-                    SetPixel(data, size, fx - 1, y, outlineColor);
+                    if (data[y * size + fx - 1] != skinColor)
+                        SetPixel(data, size, fx - 1, y, outlineColor);
                     SetPixel(data, size, fx + 2, y, outlineColor);
                 }
             }

@@ -26,6 +26,7 @@ public class WorldRenderer3D
     private StaticLightPass _staticLights;
     private BlendState _additiveRGB;
     private int _lastBuildLeft, _lastBuildTop, _lastBuildRight, _lastBuildBottom;
+    private bool _shadowPassRebuiltChunks;
     private Texture2D _lanternTexture;
     private Texture2D _ladderTexture;
 
@@ -207,8 +208,10 @@ public class WorldRenderer3D
 
     public void LoadBackgrounds(string assetsPath, string theme = "Default")
     {
-        // The previous sky texture is disposed before reloading. If the theme folder is missing,
-        // the sky ends up null and there are no layers.
+        // The previous sky and layer textures are disposed before reloading. If the theme folder
+        // is missing, the sky ends up null and there are no layers.
+        foreach (var layer in _backgroundLayers)
+            layer.Texture.Dispose();
         _backgroundLayers.Clear();
         _skyTexture?.Dispose();
         _skyTexture = null;
@@ -337,9 +340,13 @@ public class WorldRenderer3D
             {
                 Chunk chunk = _world.GetChunk(cx, cy);
                 // Meshes are rebuilt here as well as in Draw, because this pass runs first each
-                // frame and must not render stale or unbuilt geometry into the shadow map.
+                // frame and must not render stale or unbuilt geometry into the shadow map; Draw is
+                // told, so it still rebuilds the lighting maps for them.
                 if (chunk != null && chunk.MeshDirty)
+                {
                     chunk.BuildMeshes(graphicsDevice, _world, _blockRenderer);
+                    _shadowPassRebuiltChunks = true;
+                }
             }
         }
 
@@ -423,7 +430,8 @@ public class WorldRenderer3D
         int endChunkY = Math.Min(_world.ChunksHigh, (visibleBox.Bottom / 16) + 1);
 
         // Mark cover map for rebuild if chunks changed
-        bool hasDirtyChunks = false;
+        bool hasDirtyChunks = _shadowPassRebuiltChunks;
+        _shadowPassRebuiltChunks = false;
         for (int cy = startChunkY; cy < endChunkY; cy++)
         {
             for (int cx = startChunkX; cx < endChunkX; cx++)
@@ -706,10 +714,10 @@ public class WorldRenderer3D
     private void DrawWithPointLight(GraphicsDevice graphicsDevice, Camera3D camera,
         int startChunkX, int endChunkX, int startChunkY, int endChunkY)
     {
-        if (!PointLightEnabled || _pointLight == null || !_pointLight.IsLoaded)
-            return;
-
-        _pointLight.ApplyMainPass(camera, _blockRenderer.TextureAtlas);
+        // The point light and the static lights each draw on their own when enabled and loaded.
+        bool pointLightOn = PointLightEnabled && _pointLight != null && _pointLight.IsLoaded;
+        if (pointLightOn)
+            _pointLight.ApplyMainPass(camera, _blockRenderer.TextureAtlas);
 
         // The overlays only read depth, so they shade the surfaces already drawn without writing
         // new depth, and geometry drawn a second time does not hide itself.
@@ -719,11 +727,12 @@ public class WorldRenderer3D
         graphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
         graphicsDevice.SamplerStates[1] = SamplerState.LinearClamp;
 
-        foreach (var pass in _pointLight.Effect.CurrentTechnique.Passes)
-        {
-            pass.Apply();
-            DrawAllChunkLayers(startChunkX, endChunkX, startChunkY, endChunkY);
-        }
+        if (pointLightOn)
+            foreach (var pass in _pointLight.Effect.CurrentTechnique.Passes)
+            {
+                pass.Apply();
+                DrawAllChunkLayers(startChunkX, endChunkX, startChunkY, endChunkY);
+            }
 
         // Static lights (placed lantern entities)
         if (StaticLightsEnabled && _staticLights is { IsLoaded: true, HasLights: true })
