@@ -75,8 +75,8 @@ public static class GameSettings {
 
         try {
             var json = File.ReadAllText(settingsPath);
-            // Keys absent from the JSON take the SettingsData initializers, not the current static
-            // values; a missing MusicVolume loads as 0.7 rather than 0.25.
+            // Keys absent from the JSON take the SettingsData initializers, which are the static
+            // defaults, not the current static values.
             var data = JsonSerializer.Deserialize<SettingsData>(json);
             if (data != null) {
                 DevMode = data.DevMode;
@@ -166,16 +166,14 @@ public static class GameSettings {
             get; set;
         } = "skin.png";
         public float MusicVolume {
-            // These defaults differ from the static ones, so a file missing a volume key changes
-            // that volume.
             get; set;
-        } = 0.7f;
+        } = 0.25f;
         public float AmbientVolume {
             get; set;
         } = 0.5f;
         public float SfxVolume {
             get; set;
-        } = 1f;
+        } = 0.9f;
         public int WindowX {
             get; set;
         } = -1;

@@ -94,10 +94,10 @@ public class MenuTests(GraphicsFixture graphics) : IClassFixture<GraphicsFixture
         GameSettings.Load(path);
         Assert.Equal(99, GameSettings.AutoSaveIntervalSeconds);
 
-        // An older file without the autosave key keeps autosave on.
+        // An older file without the autosave and volume keys keeps their defaults.
         File.WriteAllText(path, """{"AutoSaveIntervalSeconds":30}""");
         GameSettings.Load(path);
-        Assert.True(GameSettings.AutoSaveEnabled);
+        Assert.Equal((true, 0.25f, 0.9f), (GameSettings.AutoSaveEnabled, GameSettings.MusicVolume, GameSettings.SfxVolume));
         (GameSettings.AutoSaveEnabled, GameSettings.AutoSaveIntervalSeconds, GameSettings.TextureQuality, GameSettings.MusicVolume) = (true, 30, 2, 0.25f);
     }
 }
