@@ -288,8 +288,9 @@ public class ScreenManager : IScreenManager
         _screenStack.RemoveAll(s => s.TransitionState == TransitionState.Hidden && _pendingRemoves.Contains(s));
         _popups.RemoveAll(s => s.TransitionState == TransitionState.Hidden);
         _dockedPanels.RemoveAll(s => s.TransitionState == TransitionState.Hidden);
-        // Pending removals are discarded even when the screen was not yet Hidden.
-        _pendingRemoves.Clear();
+        // A pending removal stays until its screen has left the stack, so a longer exit
+        // transition still ends in removal.
+        _pendingRemoves.RemoveAll(s => !_screenStack.Contains(s));
     }
 
     private void ProcessPendingChanges()

@@ -18,20 +18,19 @@ public class ScreenFlowTests(GraphicsFixture graphics) : IClassFixture<GraphicsF
         public override void Draw(SpriteBatch spriteBatch, GameTime gameTime) => Draws++;
     }
 
-    private static readonly GameTime Frame = new(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
-
     [Fact]
     public void MenusStackAndPopupsOpenAndClose_WithTheHudOnlyOverGameplay()
     {
         var hud = new ProbeHud();
         var manager = graphics.Screens(GameDataFixture.AssetsPath, new MainMenuScreen(), new OptionsScreen(), new GameplayScreen(), new PausePopup(), hud);
         var batch = new SpriteBatch(graphics.Device);
-        void Step()
+        void Step(double seconds = 1)
         {
-            manager.Update(Frame);
+            var frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(seconds));
+            manager.Update(frame);
             hud.Draws = 0;
             batch.Begin();
-            manager.Draw(batch, Frame);
+            manager.Draw(batch, frame);
             batch.End();
         }
 
@@ -45,9 +44,11 @@ public class ScreenFlowTests(GraphicsFixture graphics) : IClassFixture<GraphicsF
         Step();
         Assert.True(manager.IsScreenVisible("Options") && manager.IsScreenVisible("MainMenu"));
         manager.PopScreen();
-        Step();
-        Step();
+        for (int i = 0; i < 12; i++) Step(1 / 60.0);  // the 0.15 s fade-out takes several frames
         Assert.False(manager.IsScreenVisible("Options"));
+        manager.PopScreen();
+        Step();
+        Assert.False(manager.IsScreenVisible("MainMenu"));
 
         manager.SetScreen("Gameplay");
         Step();
