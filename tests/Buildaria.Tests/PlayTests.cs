@@ -235,6 +235,11 @@ public class PlayTests(GraphicsFixture graphics) : IClassFixture<GraphicsFixture
         Click(trash);
         Click(yes);
         Assert.Equal(9, inventory.CountItem("CoalChunk"));
+        Click(Slot(1));
+        Click(Slot(1), right: true);
+        _screens.ClosePopup("InventoryPopup");
+        Assert.Equal(9, inventory.CountItem("CoalChunk"));
+        Show("InventoryPopup", args);
 
         for (int twice = 0; twice < 2; twice++)
         {

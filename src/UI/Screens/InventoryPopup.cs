@@ -204,10 +204,15 @@ namespace Buildaria.UI.Screens
         public override void OnExit()
         {
             base.OnExit();
-            // The held item goes back into the slot it came from, even if something else has been
-            // placed there since; without this step, closing the popup would lose it.
+            // The held item goes back into the slot it came from if that is still empty, otherwise
+            // into the inventory; without this step, closing the popup would lose it.
             if (_heldItem != null && _heldSlot >= 0 && _inventory != null)
-                _inventory.SetSlot(_heldSlot, _heldItem);
+            {
+                if (_inventory.GetSlot(_heldSlot) == null)
+                    _inventory.SetSlot(_heldSlot, _heldItem);
+                else
+                    _inventory.AddItem(_heldItem);
+            }
             _heldSlot = -1;
             _heldItem = null;
         }
