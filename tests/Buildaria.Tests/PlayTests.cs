@@ -3,6 +3,7 @@ using Buildaria.Entities;
 using Buildaria.Items;
 using Buildaria.Rendering;
 using Buildaria.UI;
+using Buildaria.UI.HUD;
 using Buildaria.UI.Input;
 using Buildaria.UI.Screens;
 using Buildaria.World;
@@ -259,7 +260,7 @@ public class PlayTests(GraphicsFixture graphics) : IClassFixture<GraphicsFixture
         var station = new StationPopup();
         var destroyed = new List<(int, int, BlockType)>();
         station.OnDestroyStation += (x, y, block) => destroyed.Add((x, y, block));
-        Register(new InventoryPopup(), station);
+        Register(new InventoryPopup(), station, new ToolbarHUD());
         Show("InventoryPopup", new ScreenTransitionArgs().Set("inventory", inventory));
         Click(Origin(580, 420) + new Point(40, 75));
         stations.CreateQueue(4, 3, BlockType.Forge);
@@ -286,6 +287,9 @@ public class PlayTests(GraphicsFixture graphics) : IClassFixture<GraphicsFixture
         Assert.Equal((8, 0), (inventory.CountItem("Glass"), queue.Entries.Count));
         Click(destroy);
         Assert.Equal([(4, 3, BlockType.Forge)], destroyed);
+        var icon = IconCache.ItemIcons["Glass"] = new Texture2D(graphics.Device, 1, 1);
+        _screens.Unload();  // the popups leave the shared icons to IconCache
+        Assert.True(IconCache.ItemIcons.Remove("Glass") && !icon.IsDisposed);
     }
 
     [Fact]
@@ -306,6 +310,9 @@ public class PlayTests(GraphicsFixture graphics) : IClassFixture<GraphicsFixture
         Click(hotbar + new Point(54, 0), right: true);
         Click(chestSlot);
         Assert.Equal((6, 1, 1), (chests.GetSlot(3, 11, 0).StackSize, inventory.GetSlot(1)!.StackSize, inventory.CountItem("CoalChunk")));
+        var icon = IconCache.ItemIcons["CoalChunk"] = new Texture2D(graphics.Device, 1, 1);
+        _screens.Unload();
+        Assert.True(IconCache.ItemIcons.Remove("CoalChunk") && !icon.IsDisposed);
 
         var beacons = new BeaconManager();
         beacons.AddBeacon("Home", 5, 11);

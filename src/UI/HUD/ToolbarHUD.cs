@@ -206,22 +206,12 @@ public class ToolbarHUD : HUDElement
     }
 
     /// <summary>
-    /// Requires LoadContent to have run, since the icon dictionaries are null before it. Disposes
-    /// every icon texture and empties both dictionaries.
+    /// The icon dictionaries come from IconCache and are shared with other screens, so only the
+    /// pickaxe placeholder is disposed.
     /// </summary>
     public override void Unload()
     {
         base.Unload();
         _pickaxeIcon?.Dispose();
-        foreach (var texture in _blockIcons.Values)
-        {
-            texture?.Dispose();
-        }
-        _blockIcons.Clear();
-        foreach (var texture in _itemIcons.Values)
-        {
-            texture?.Dispose();
-        }
-        _itemIcons.Clear();
     }
 }

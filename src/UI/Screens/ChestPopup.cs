@@ -555,18 +555,14 @@ namespace Buildaria.UI.Screens
         }
 
         /// <summary>
-        /// The icon dictionaries come from IconCache, so these textures are disposed and the shared
-        /// dictionaries cleared for every user of that cache, not only for this popup.
+        /// The icon dictionaries come from IconCache and are shared with other screens, so only
+        /// this popup's own placeholder textures are disposed.
         /// </summary>
         public override void Unload()
         {
             base.Unload();
             _pickaxeIcon?.Dispose();
             _backpackIcon?.Dispose();
-            foreach (var tex in _blockIcons?.Values ?? (IEnumerable<Texture2D>)Array.Empty<Texture2D>()) tex?.Dispose();
-            _blockIcons?.Clear();
-            foreach (var tex in _itemIcons?.Values ?? (IEnumerable<Texture2D>)Array.Empty<Texture2D>()) tex?.Dispose();
-            _itemIcons?.Clear();
         }
     }
 }

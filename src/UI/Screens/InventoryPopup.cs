@@ -905,12 +905,8 @@ namespace Buildaria.UI.Screens
             base.Unload();
             _pickaxeIcon?.Dispose();
             _backpackIcon?.Dispose();
-            // The icon dictionaries came from IconCache, so disposing and clearing them here also
-            // empties the shared cache.
-            foreach (var icon in _blockIcons.Values) icon?.Dispose();
-            _blockIcons.Clear();
-            foreach (var icon in _itemIcons.Values) icon?.Dispose();
-            _itemIcons.Clear();
+            // The icon dictionaries came from IconCache and are shared with other screens, so they
+            // and their textures are left to the cache.
         }
 
         private static bool CanStack(Item targetItem, Item heldItem)

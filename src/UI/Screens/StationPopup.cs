@@ -781,22 +781,12 @@ namespace Buildaria.UI.Screens
         }
 
         /// <summary>
-        /// Clears the icon dictionaries returned by IconCache after disposing their textures.
+        /// The icon dictionaries returned by IconCache are shared with other screens, so they and
+        /// their textures are left to the cache.
         /// </summary>
         public override void Unload()
         {
             base.Unload();
-            foreach (var tex in _blockIcons.Values)
-            {
-                tex?.Dispose();
-            }
-            _blockIcons.Clear();
-
-            foreach (var tex in _itemIcons.Values)
-            {
-                tex?.Dispose();
-            }
-            _itemIcons.Clear();
         }
     }
 }
