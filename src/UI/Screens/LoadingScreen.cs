@@ -74,6 +74,16 @@ public class LoadingScreen : FullScreen
         _isComplete = false;
         _operation = args.Get<LoadingOperation>("operation", LoadingOperation.Generic);
         _onComplete = args.Get<Action<LoadingScreen>?>("onComplete", null);
+
+        // Set initial status based on operation, before the load task can set its own
+        _statusText = _operation switch
+        {
+            LoadingOperation.NewGame => "Generating world...",
+            LoadingOperation.LoadGame => "Loading world...",
+            LoadingOperation.Respawn => "Respawning...",
+            _ => "Loading..."
+        };
+
         var loadTask = args.Get<Action<LoadingScreen>?>("loadTask", null);
         if (loadTask != null)
         {
@@ -85,15 +95,6 @@ public class LoadingScreen : FullScreen
                 catch (Exception ex) { SetStatus("Error: " + ex.Message); }
             });
         }
-
-        // Set initial status based on operation
-        _statusText = _operation switch
-        {
-            LoadingOperation.NewGame => "Generating world...",
-            LoadingOperation.LoadGame => "Loading world...",
-            LoadingOperation.Respawn => "Respawning...",
-            _ => "Loading..."
-        };
     }
 
     public override void Update(GameTime gameTime)
