@@ -2,9 +2,11 @@ using System.Reflection;
 using Buildaria.Core;
 using Buildaria.UI;
 using Buildaria.UI.Controls;
+using Buildaria.UI.Input;
 using Buildaria.UI.Screens;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
 
 namespace Buildaria.Tests;
 
@@ -77,6 +79,32 @@ public class MenuTests(GraphicsFixture graphics) : IClassFixture<GraphicsFixture
             GameSettings.ActiveSkin = "skin.png";
             GameSettings.ActiveTexturePack = "Default";
         }
+    }
+
+    [Fact]
+    public void News_ScrollsToTheEndOfALongListAndNoFurther()
+    {
+        var menu = new MainMenuScreen();
+        graphics.Screens(GameDataFixture.AssetsPath, menu);
+        var entryType = typeof(MainMenuScreen).GetNestedType("NewsEntry", BindingFlags.NonPublic)!;
+        for (int i = 0; i < 20; i++)
+        {
+            var entry = Activator.CreateInstance(entryType)!;
+            entryType.GetField("Title")!.SetValue(entry, $"News {i}");
+            Field<System.Collections.IList>(menu, "_newsEntries").Add(entry);
+        }
+        graphics.Draw(menu);
+        float content = Field<float>(menu, "_newsContentHeight");
+        var wheel = new InputState();
+        var viewport = graphics.Device.Viewport;
+        typeof(InputState).GetProperty(nameof(InputState.CurrentMouse))!.SetValue(wheel,
+            new MouseState(viewport.Width / 5, viewport.Height * 3 / 5, -12000, default, default, default, default, default));
+        for (int i = 0; i < 2; i++)
+        {
+            menu.HandleInput(wheel, new GameTime());
+            graphics.Draw(menu);
+        }
+        Assert.Equal(content - Field<float>(menu, "_newsViewHeight") + 20, Field<float>(menu, "_newsScroll"), 1);
     }
 
     [Fact]

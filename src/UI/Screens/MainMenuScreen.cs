@@ -20,6 +20,7 @@ namespace Buildaria.UI.Screens
 		private bool _versionChecked;
 		private float _newsScroll;
 		private float _newsContentHeight;
+		private float _newsViewHeight;
 		private bool _newsLoaded;
 		private List<NewsEntry> _newsEntries = new();
 
@@ -178,9 +179,9 @@ namespace Buildaria.UI.Screens
 				// Wheel delta is scaled by 0.3, so a typical 120-unit notch scrolls 36 pixels;
 				// positive delta moves content up.
 				_newsScroll -= input.ScrollWheelDelta * 0.3f;
-				// The 20 pixel allowance lets the last entry scroll slightly past the panel edge;
-				// max is 0 when content fits.
-				float maxScroll = Math.Max(0, _newsContentHeight - NewsPanelHeight + 20);
+				// The 20 pixel allowance lets the last entry scroll slightly past the view's edge;
+				// max is 0 when content fits. Both heights are from the last drawn frame.
+				float maxScroll = Math.Max(0, _newsContentHeight - _newsViewHeight + 20);
 				_newsScroll = Math.Clamp(_newsScroll, 0, maxScroll);
 			}
 
@@ -287,6 +288,7 @@ namespace Buildaria.UI.Screens
 			float scrollY = contentTop + 8;
 			float viewH = panel.Bottom - scrollY - padding;
 			float viewW = panel.Width - padding * 2;
+			_newsViewHeight = viewH;
 
 			// Scissor rect for clipping
 			spriteBatch.End();
@@ -336,10 +338,10 @@ namespace Buildaria.UI.Screens
 						contentY += 10;
 					}
 				}
-				// Adding the scroll back gives the unscrolled total height, e.g. start 100, end
-				// 400, scroll 50 gives 350; HandleInput clamps against this value from the
-				// previous frame.
-				_newsContentHeight = contentY - startY + _newsScroll;
+				// Start and end are both shifted by the scroll, so their difference is the
+				// unscrolled total height, e.g. start 50, end 350 gives 300; HandleInput clamps
+				// against this value from the previous frame.
+				_newsContentHeight = contentY - startY;
 			}
 
 			spriteBatch.End();
