@@ -225,8 +225,8 @@ public sealed class UITextArea
                 }
             }
 
-            if (currentLine.Length > 0)
-                lines.Add(currentLine.ToString());
+            // Added even when empty, so a paragraph of only spaces still keeps its row.
+            lines.Add(currentLine.ToString());
         }
 
         return lines;
