@@ -527,7 +527,7 @@ public class GameplayScreen : Screen
                 // The station highlight applies only when the front cell is empty, matching what
                 // TryOpenStationPopup can actually open. A Chest block counts only if ChestManager
                 // has a registered chest there.
-                bool isStation = frontBlock == BlockType.Air && (IsStationBlock(backBlock) || (backBlock == BlockType.Chest && ChestManager != null && ChestManager.HasChest(_targetBlockX, _targetBlockY)));
+                bool isStation = frontBlock == BlockType.Air && ((IsStationBlock(backBlock) && backBlock != BlockType.Chest) || (backBlock == BlockType.Chest && ChestManager != null && ChestManager.HasChest(_targetBlockX, _targetBlockY)));
 
                 if (frontBlock != BlockType.Air)
                 {
@@ -603,7 +603,7 @@ public class GameplayScreen : Screen
                     progress: currentProgress,
                     layer: MiningSystem.MiningLayer);
             }
-            bool isStation = frontBlock == BlockType.Air && (IsStationBlock(backBlock) || (backBlock == BlockType.Chest && ChestManager != null && ChestManager.HasChest(_targetBlockX, _targetBlockY)));
+            bool isStation = frontBlock == BlockType.Air && ((IsStationBlock(backBlock) && backBlock != BlockType.Chest) || (backBlock == BlockType.Chest && ChestManager != null && ChestManager.HasChest(_targetBlockX, _targetBlockY)));
 
             if (isStation)
             {
@@ -676,8 +676,8 @@ public class GameplayScreen : Screen
         BlockType backBlock = World.GetBlock(BlockLayer.Back, _targetBlockX, _targetBlockY);
 
         // The chest check runs before IsStationBlock because Chest is also in the station list.
-        // Without the registered-chest check, an unregistered chest block would fall through and
-        // open a crafting station popup.
+        // A chest block without a registered chest opens nothing, rather than falling through to
+        // a crafting station popup.
         if (backBlock == BlockType.Chest && ChestManager != null && ChestManager.HasChest(_targetBlockX, _targetBlockY))
         {
             var chestArgs = new ScreenTransitionArgs()
@@ -689,7 +689,7 @@ public class GameplayScreen : Screen
             return true;
         }
 
-        if (!IsStationBlock(backBlock))
+        if (!IsStationBlock(backBlock) || backBlock == BlockType.Chest)
             return false;
 
         // A queue is created for this station's coordinates before the popup opens, so the popup
