@@ -42,6 +42,7 @@ namespace Buildaria.UI.Screens
         private int           _skinListVisibleH;
         private int           _skinListTotalH;
         private Rectangle     _skinListClipBounds;
+        private readonly RasterizerState _scissorRasterizer = new RasterizerState { ScissorTestEnable = true };
 
         // Preview cache
         private Texture2D _skinPreviewTexture;
@@ -199,9 +200,10 @@ namespace Buildaria.UI.Screens
                     if (_packRowBounds[i].Contains(mousePos)) { _packSelectedIndex = i; break; }
                 }
                 // Applying writes the setting before raising the events, so handlers see the new
-                // value. Restart is requested even when the selection equals the active pack; only
-                // the drawing shows it as disabled.
-                if (_packApplyBounds.Contains(mousePos) && _availablePacks.Count > 0)
+                // value. Like the drawn button, it does nothing while the selection is the active
+                // pack.
+                if (_packApplyBounds.Contains(mousePos) && _availablePacks.Count > 0
+                    && !string.Equals(_availablePacks[_packSelectedIndex].FolderName, GameSettings.ActiveTexturePack, StringComparison.OrdinalIgnoreCase))
                 {
                     var selected = _availablePacks[_packSelectedIndex];
                     GameSettings.ActiveTexturePack = selected.FolderName;
@@ -349,8 +351,8 @@ namespace Buildaria.UI.Screens
             spriteBatch.End();
             var oldScissor = spriteBatch.GraphicsDevice.ScissorRectangle;
             var oldRast    = spriteBatch.GraphicsDevice.RasterizerState;
-            // A new RasterizerState is allocated on every frame this panel draws.
-            var scissorRast = new RasterizerState { ScissorTestEnable = true };
+            // One scissor RasterizerState is kept for the screen rather than made every frame.
+            var scissorRast = _scissorRasterizer;
             spriteBatch.GraphicsDevice.ScissorRectangle = _skinListClipBounds;
             spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp,
                 null, scissorRast);

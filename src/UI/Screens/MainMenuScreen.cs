@@ -21,6 +21,7 @@ namespace Buildaria.UI.Screens
 		private float _newsScroll;
 		private float _newsContentHeight;
 		private float _newsViewHeight;
+		private readonly RasterizerState _scissorRasterizer = new RasterizerState { ScissorTestEnable = true };
 		private bool _newsLoaded;
 		private List<NewsEntry> _newsEntries = new();
 
@@ -297,7 +298,7 @@ namespace Buildaria.UI.Screens
 			var prevScissor = spriteBatch.GraphicsDevice.ScissorRectangle;
 			var prevRast = spriteBatch.GraphicsDevice.RasterizerState;
 			spriteBatch.GraphicsDevice.ScissorRectangle = new Rectangle(panel.X + padding, (int)scrollY, (int)viewW, (int)viewH);
-			var scissorRast = new RasterizerState { ScissorTestEnable = true };
+			var scissorRast = _scissorRasterizer;
 			spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, null, scissorRast);
 
 			// Content is drawn shifted up by the scroll amount; the scissor hides what falls
