@@ -301,8 +301,8 @@ public class PlayTests(GraphicsFixture graphics) : IClassFixture<GraphicsFixture
         chests.CreateChest(3, 11, 10);
         Register(new ChestPopup());
         Show("ChestPopup", new ScreenTransitionArgs().Set("inventory", inventory).Set("chestManager", chests).Set("chestX", 3).Set("chestY", 11));
-        var o = Origin(526, 380);
-        Point chestSlot = o + new Point(153, 75), hotbar = o + new Point(40, 207);
+        var o = Origin(566, 380);
+        Point chestSlot = o + new Point(173, 75), hotbar = o + new Point(40, 207);
 
         Click(hotbar);
         Click(chestSlot);

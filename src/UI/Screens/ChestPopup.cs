@@ -50,9 +50,9 @@ namespace Buildaria.UI.Screens
             IsDraggable = true;
             TitleBarHeight = 25;
             
-            // 526 leaves room for ten 50px hotbar slots at a 54px step after the 15px left margin:
-            // 15 + 9 * 54 + 50 = 551, so the tenth slot runs past the right edge.
-            PopupWidth = 526;
+            // 566 leaves room for ten 50px hotbar slots at a 54px step after the 15px left margin:
+            // 15 + 9 * 54 + 50 = 551, plus the same 15px margin on the right.
+            PopupWidth = 566;
             PopupHeight = 380;
         }
 
@@ -290,8 +290,8 @@ namespace Buildaria.UI.Screens
             int x = contentBounds.X;
             int y = contentBounds.Y;
             
-            // The chest grid is 5 * 54 = 270px wide, so in the 526px popup startX is content.X +
-            // 128.
+            // The chest grid is 5 * 54 = 270px wide, so in the 566px popup startX is content.X +
+            // 148.
             int startX = x + (contentBounds.Width - 5 * (SlotSize + SlotPadding)) / 2;
             int startY = y + 25;
             
