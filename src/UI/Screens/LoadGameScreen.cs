@@ -193,9 +193,9 @@ public class LoadGameScreen : FullScreen
 
         for (int i = 0; i < _itemBounds.Count; i++)
         {
-            // Only rows overlapping the panel are hit-tested, so clipped rows scrolled out of view
-            // cannot be clicked.
-            if (_itemBounds[i].Bottom >= panel.Y && _itemBounds[i].Top <= panel.Bottom)
+            // Only rows overlapping the panel are hit-tested, and only inside it, so clipped rows
+            // and clipped parts of rows cannot be clicked.
+            if (_itemBounds[i].Bottom >= panel.Y && _itemBounds[i].Top <= panel.Bottom && panel.Contains(input.MousePosition))
             {
                 if (_deleteBtnBounds[i].Contains(input.MousePosition))
                 {
@@ -215,7 +215,7 @@ public class LoadGameScreen : FullScreen
             // Check delete button clicks first (only visible ones)
             for (int i = 0; i < _deleteBtnBounds.Count; i++)
             {
-                if (_itemBounds[i].Bottom >= panel.Y && _itemBounds[i].Top <= panel.Bottom &&
+                if (_itemBounds[i].Bottom >= panel.Y && _itemBounds[i].Top <= panel.Bottom && panel.Contains(input.MousePosition) &&
                     _deleteBtnBounds[i].Contains(input.MousePosition))
                 {
                     _deleteConfirmIndex = i;
