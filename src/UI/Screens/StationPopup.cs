@@ -114,7 +114,7 @@ namespace Buildaria.UI.Screens
                 // Turns the mouse position into a row index by adding the scroll offset and
                 // removing the 10 px top padding. Clicks in the padding or below the last row fall
                 // outside 0..Count-1 and are ignored.
-                var rowIndex = (input.MouseY - listBounds.Y + (int)_recipeScroll.ScrollOffset - ListPadding) / ListRowHeight;
+                var rowIndex = (int)MathF.Floor((input.MouseY - listBounds.Y + (int)_recipeScroll.ScrollOffset - ListPadding) / (float)ListRowHeight);
                 if (rowIndex >= 0 && rowIndex < _recipes.Count)
                 {
                     _selectedIndex = rowIndex;
@@ -123,9 +123,9 @@ namespace Buildaria.UI.Screens
 
             var detailBounds = GetDetailBounds(content);
             var queueBounds = GetQueueBounds(detailBounds);
-            // One row for the queue label, one per entry, and 8 px of slack. Three entries give 24
-            // + 72 + 8 = 104.
-            var queueContentHeight = QueueRowHeight + (_currentQueue?.Entries.Count ?? 0) * QueueRowHeight + 8;
+            // The 22 px fuel row when fuel is shown, one row for the queue label, one per entry,
+            // and 8 px of slack. Three entries without fuel give 24 + 72 + 8 = 104.
+            var queueContentHeight = (UsesFuel ? 22 : 0) + QueueRowHeight + (_currentQueue?.Entries.Count ?? 0) * QueueRowHeight + 8;
             _queueScroll.ContentHeight = queueContentHeight;
             _queueScroll.ViewportHeight = queueBounds.Height;
             var queueScroll = new Rectangle(queueBounds.Right - ScrollbarWidth, queueBounds.Y + 2, ListPadding, queueBounds.Height - 4);
@@ -169,7 +169,7 @@ namespace Buildaria.UI.Screens
                     // fuel is shown, and the 20 px queue label line. With no fuel, a click 50 px
                     // below the queue top and no scroll gives (50 - 4 - 20) / 24 = 1, which is the
                     // second entry.
-                    var rowIndex = (input.MouseY - queueBounds.Y - 4 + (int)_queueScroll.ScrollOffset - fuelExtra - 20) / QueueRowHeight;
+                    var rowIndex = (int)MathF.Floor((input.MouseY - queueBounds.Y - 4 + (int)_queueScroll.ScrollOffset - fuelExtra - 20) / (float)QueueRowHeight);
                     if (rowIndex >= 0 && rowIndex < _currentQueue.Entries.Count)
                     {
                         TryGrabCompleted(rowIndex);
@@ -177,8 +177,8 @@ namespace Buildaria.UI.Screens
                 }
             }
 
-            // Recomputes the queue content height with the fuel row included. This runs after the
-            // scrollbar update above, so the new height takes effect on the next frame's update.
+            // Recomputes the queue content height with the fuel row included, now that an entry
+            // may have been queued or grabbed above.
             if (UsesFuel)
             {
                 var fuelExtra = 22;
