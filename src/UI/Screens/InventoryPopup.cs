@@ -204,10 +204,15 @@ namespace Buildaria.UI.Screens
         public override void OnExit()
         {
             base.OnExit();
-            // The held item goes back into the slot it came from, even if something else has been
-            // placed there since; without this step, closing the popup would lose it.
+            // The held item goes back into the slot it came from if that is still empty, otherwise
+            // into the inventory; without this step, closing the popup would lose it.
             if (_heldItem != null && _heldSlot >= 0 && _inventory != null)
-                _inventory.SetSlot(_heldSlot, _heldItem);
+            {
+                if (_inventory.GetSlot(_heldSlot) == null)
+                    _inventory.SetSlot(_heldSlot, _heldItem);
+                else
+                    _inventory.AddItem(_heldItem);
+            }
             _heldSlot = -1;
             _heldItem = null;
         }
@@ -900,12 +905,8 @@ namespace Buildaria.UI.Screens
             base.Unload();
             _pickaxeIcon?.Dispose();
             _backpackIcon?.Dispose();
-            // The icon dictionaries came from IconCache, so disposing and clearing them here also
-            // empties the shared cache.
-            foreach (var icon in _blockIcons.Values) icon?.Dispose();
-            _blockIcons.Clear();
-            foreach (var icon in _itemIcons.Values) icon?.Dispose();
-            _itemIcons.Clear();
+            // The icon dictionaries came from IconCache and are shared with other screens, so they
+            // and their textures are left to the cache.
         }
 
         private static bool CanStack(Item targetItem, Item heldItem)

@@ -20,6 +20,8 @@ namespace Buildaria.UI.Screens
 		private bool _versionChecked;
 		private float _newsScroll;
 		private float _newsContentHeight;
+		private float _newsViewHeight;
+		private readonly RasterizerState _scissorRasterizer = new RasterizerState { ScissorTestEnable = true };
 		private bool _newsLoaded;
 		private List<NewsEntry> _newsEntries = new();
 
@@ -178,9 +180,9 @@ namespace Buildaria.UI.Screens
 				// Wheel delta is scaled by 0.3, so a typical 120-unit notch scrolls 36 pixels;
 				// positive delta moves content up.
 				_newsScroll -= input.ScrollWheelDelta * 0.3f;
-				// The 20 pixel allowance lets the last entry scroll slightly past the panel edge;
-				// max is 0 when content fits.
-				float maxScroll = Math.Max(0, _newsContentHeight - NewsPanelHeight + 20);
+				// The 20 pixel allowance lets the last entry scroll slightly past the view's edge;
+				// max is 0 when content fits. Both heights are from the last drawn frame.
+				float maxScroll = Math.Max(0, _newsContentHeight - _newsViewHeight + 20);
 				_newsScroll = Math.Clamp(_newsScroll, 0, maxScroll);
 			}
 
@@ -287,6 +289,7 @@ namespace Buildaria.UI.Screens
 			float scrollY = contentTop + 8;
 			float viewH = panel.Bottom - scrollY - padding;
 			float viewW = panel.Width - padding * 2;
+			_newsViewHeight = viewH;
 
 			// Scissor rect for clipping
 			spriteBatch.End();
@@ -295,7 +298,7 @@ namespace Buildaria.UI.Screens
 			var prevScissor = spriteBatch.GraphicsDevice.ScissorRectangle;
 			var prevRast = spriteBatch.GraphicsDevice.RasterizerState;
 			spriteBatch.GraphicsDevice.ScissorRectangle = new Rectangle(panel.X + padding, (int)scrollY, (int)viewW, (int)viewH);
-			var scissorRast = new RasterizerState { ScissorTestEnable = true };
+			var scissorRast = _scissorRasterizer;
 			spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, null, scissorRast);
 
 			// Content is drawn shifted up by the scroll amount; the scissor hides what falls
@@ -336,10 +339,10 @@ namespace Buildaria.UI.Screens
 						contentY += 10;
 					}
 				}
-				// Adding the scroll back gives the unscrolled total height, e.g. start 100, end
-				// 400, scroll 50 gives 350; HandleInput clamps against this value from the
-				// previous frame.
-				_newsContentHeight = contentY - startY + _newsScroll;
+				// Start and end are both shifted by the scroll, so their difference is the
+				// unscrolled total height, e.g. start 50, end 350 gives 300; HandleInput clamps
+				// against this value from the previous frame.
+				_newsContentHeight = contentY - startY;
 			}
 
 			spriteBatch.End();
