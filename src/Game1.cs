@@ -99,7 +99,6 @@ public class Game1 : Game
     private string? _currentSaveName;
     private GameSaveData? _pendingLoad;
     private float _autoSaveTimer;
-    private int _saveInProgress;
     private bool _hasUnsavedChanges;
     private CharacterProfile? _characterProfile;
     private Vector2 _pendingRespawnPosition;
@@ -1341,42 +1340,22 @@ public class Game1 : Game
         if (_world == null || _inventory == null || _player == null)
             return;
 
-        // Only one save runs at a time: the flag goes 0 to 1 here and back to 0 in the finally
-        // block below, so a second request while a save is writing returns at once and is
-        // dropped rather than queued.
-        if (Interlocked.CompareExchange(ref _saveInProgress, 1, 0) != 0)
-            return; // already saving
-
         if (string.IsNullOrWhiteSpace(_currentSaveName))
             _currentSaveName = $"World_{_world.Seed}";
-
-        // Fields are copied into locals, which the save below writes.
-        var world = _world;
-        var inventory = _inventory;
-        var playerPos = _player.Position;
-        var saveName = _currentSaveName;
-        var chestManager = _chestManager;
-        var stationQueueManager = _stationQueueManager;
-        var oreRegrowthManager = _oreRegrowthManager;
-        var treeManager = _treeManager;
 
         // The save runs on the game thread, so nothing it writes changes while it is written and
         // no change is made between the save and clearing the flag; a failed save is reported
         // and leaves the changes marked unsaved.
         try
         {
-            GameSaveManager.Save(_savesPath, saveName!, world, inventory, playerPos, chestManager, stationQueueManager, oreRegrowthManager, treeManager, _treeRegrowthManager, _beaconManager);
+            GameSaveManager.Save(_savesPath, _currentSaveName, _world, _inventory, _player.Position, _chestManager, _stationQueueManager, _oreRegrowthManager, _treeManager, _treeRegrowthManager, _beaconManager);
             _characterProfile?.Save();
             _hasUnsavedChanges = false;
-            Console.WriteLine("Saved game: " + saveName);
+            Console.WriteLine("Saved game: " + _currentSaveName);
         }
         catch (Exception ex)
         {
             Console.WriteLine("Save failed: " + ex.Message);
-        }
-        finally
-        {
-            Interlocked.Exchange(ref _saveInProgress, 0);
         }
     }
 
