@@ -27,7 +27,7 @@ public sealed class GameDataFixture
 }
 
 [CollectionDefinition("GameData")]
-public class GameDataCollection : ICollectionFixture<GameDataFixture> { }
+public class GameDataCollection : ICollectionFixture<GameDataFixture>, ICollectionFixture<GraphicsFixture> { }
 
 [Collection("GameData")]
 public class GameDataTests

@@ -8,9 +8,10 @@ namespace Buildaria.Tests;
 
 /// <summary>
 /// A GraphicsDevice (under Xvfb where there is no screen) with the game's fonts loaded, for
-/// tests that load screens the way Game1 does.
+/// tests that load screens the way Game1 does. One serves the whole run and is never disposed:
+/// xunit disposes fixtures on another thread than the one that made the window, and SDL can hang there.
 /// </summary>
-public sealed class GraphicsFixture : IDisposable
+public sealed class GraphicsFixture
 {
     private sealed class Host : Game
     {
@@ -46,6 +47,4 @@ public sealed class GraphicsFixture : IDisposable
         screen.Draw(batch, UiInput.Frame);
         batch.End();
     }
-
-    public void Dispose() => _host.Dispose();
 }

@@ -29,7 +29,7 @@ internal static class UiInput
 }
 
 [Collection("GameData")]
-public class InGamePanelTests(GraphicsFixture graphics) : IClassFixture<GraphicsFixture>
+public class InGamePanelTests(GraphicsFixture graphics)
 {
     private int W => graphics.Device.Viewport.Width;
     private int H => graphics.Device.Viewport.Height;

@@ -11,7 +11,7 @@ using Microsoft.Xna.Framework.Input;
 namespace Buildaria.Tests;
 
 [Collection("GameData")]
-public class MenuTests(GraphicsFixture graphics) : IClassFixture<GraphicsFixture>
+public class MenuTests(GraphicsFixture graphics)
 {
     private const BindingFlags Flags = BindingFlags.NonPublic | BindingFlags.Instance;
 

@@ -18,7 +18,7 @@ namespace Buildaria.Tests;
 /// keyboard state per frame, where Game1 reads them from the devices.
 /// </summary>
 [Collection("GameData")]
-public class PlayTests(GraphicsFixture graphics) : IClassFixture<GraphicsFixture>
+public class PlayTests(GraphicsFixture graphics)
 {
     private const ButtonState Down = ButtonState.Pressed;
     private ScreenManager _screens = null!;

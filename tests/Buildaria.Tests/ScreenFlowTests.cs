@@ -7,7 +7,7 @@ using Microsoft.Xna.Framework.Graphics;
 namespace Buildaria.Tests;
 
 [Collection("GameData")]
-public class ScreenFlowTests(GraphicsFixture graphics) : IClassFixture<GraphicsFixture>
+public class ScreenFlowTests(GraphicsFixture graphics)
 {
     /// <summary>Counts its draws, to tell whether the ScreenManager shows the HUD.</summary>
     private sealed class ProbeHud : HUDElement
