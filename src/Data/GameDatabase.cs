@@ -167,7 +167,8 @@ public static class GameDatabase
             {
                 // Block and Station outputs go in OutputBlock, anything else in OutputItem, as
                 // for inputs below; Inputs starts empty and is filled by the next query.
-                var isBlock = reader.GetString(5) == "Block" || reader.GetString(5) == "Station";
+                var type = reader.GetString(5);
+                var isBlock = type == "Block" || type == "Station";
                 var recipe = new RecipeRecord
                 {
                     Station = reader.GetString(1),

@@ -42,7 +42,7 @@ namespace Buildaria.UI.Screens
         private int           _skinListVisibleH;
         private int           _skinListTotalH;
         private Rectangle     _skinListClipBounds;
-        private readonly RasterizerState _scissorRasterizer = new RasterizerState { ScissorTestEnable = true };
+        private static readonly RasterizerState _scissorRasterizer = new RasterizerState { ScissorTestEnable = true };
 
         // Preview cache
         private Texture2D _skinPreviewTexture;

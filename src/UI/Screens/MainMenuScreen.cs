@@ -21,7 +21,7 @@ namespace Buildaria.UI.Screens
 		private float _newsScroll;
 		private float _newsContentHeight;
 		private float _newsViewHeight;
-		private readonly RasterizerState _scissorRasterizer = new RasterizerState { ScissorTestEnable = true };
+		private static readonly RasterizerState _scissorRasterizer = new RasterizerState { ScissorTestEnable = true };
 		private bool _newsLoaded;
 		private List<NewsEntry> _newsEntries = new();
 
