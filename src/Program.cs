@@ -1,9 +1,3 @@
-using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
-using System.Collections.Concurrent;
-using System.Data.Common;
-using System.Net.Http;
-using System.Text.Json;
 using Buildaria;
 
 class Program {
