@@ -1026,7 +1026,7 @@ public class Game1 : Game
         if (IsKeyPressed(currentKeyboard, Keys.F9))
         {
             if (_screenManager.IsScreenVisible("Gameplay"))
-                SaveCurrentGameAsync();
+                SaveCurrentGame();
         }
 
 
@@ -1045,7 +1045,7 @@ public class Game1 : Game
             else if (_screenManager.IsScreenVisible("Gameplay"))
             {
                 // Opening the pause menu also starts a save in the background.
-                SaveCurrentGameAsync();
+                SaveCurrentGame();
                 _screenManager.ShowPopup("PausePopup");
             }
         }
@@ -1110,7 +1110,7 @@ public class Game1 : Game
             {
                 _autoSaveTimer = 0f;
                 if (_hasUnsavedChanges)
-                    SaveCurrentGameAsync();
+                    SaveCurrentGame();
             }
         }
 
@@ -1332,7 +1332,7 @@ public class Game1 : Game
         }
     }
 
-    private void SaveCurrentGameAsync()
+    private void SaveCurrentGame()
     {
         if (_world == null || _inventory == null || _player == null)
             return;
@@ -1462,7 +1462,7 @@ public class Game1 : Game
                 if (lx < visibleBounds.Left || lx >= visibleBounds.Right ||
                     ly < visibleBounds.Top || ly >= visibleBounds.Bottom)
                     continue;
-                var def = ItemRegistry.TryGetDefinition(_world.GetLanternItemId(lx, ly, layer), out var ttdef) ? ttdef : null;
+                var def = ItemRegistry.TryGetDefinition(_world.GetLanternItemId(lx, ly, layer), out var found) ? found : null;
                 // A lantern without a definition gets a default orange light with radius 8.
                 int r = def?.LightR ?? 255;
                 int g = def?.LightG ?? 140;
