@@ -470,7 +470,7 @@ public class Game1 : Game
         // Dev mode fills only brand-new worlds; a loaded inventory is never changed here.
         if (loaded == null && GameSettings.DevMode)
         {
-            while (_inventory.BackpackSize < 390) _inventory.UpgradeBackpack();
+            while (_inventory.BackpackSize < Inventory.MaxBackpackSize) _inventory.UpgradeBackpack();
             _inventory.SetSlot(0, ItemRegistry.CreateItem("WoodPickaxe"));
             _inventory.SetSlot(1, ItemRegistry.CreateItem("InferniumPickaxe"));
             _inventory.SetSlot(2, ItemRegistry.CreateItem("CoalChunk", 99));
@@ -723,12 +723,12 @@ public class Game1 : Game
 
         _world.SetBlock(BlockLayer.Back, x, y, BlockType.Air);
         // Chunks are 16 blocks wide; for example block 33 lies in chunk 2 at local 1.
-        int chunkX = x / 16, chunkY = y / 16;
+        int chunkX = x / Chunk.Size, chunkY = y / Chunk.Size;
         var chunk = _world.GetChunk(chunkX, chunkY);
         if (chunk != null)
         {
             chunk.MarkDirty();
-            int lx = x % 16, ly = y % 16;
+            int lx = x % Chunk.Size, ly = y % Chunk.Size;
             // A block on a chunk edge also changes how the neighbouring chunk draws, so that chunk
             // is marked dirty too; chunks outside the world come back null and are skipped.
             if (lx == 0) _world.GetChunk(chunkX - 1, chunkY)?.MarkDirty();
@@ -1483,7 +1483,7 @@ public class Game1 : Game
             var mouse = Mouse.GetState();
             float deltaSeconds = gameTime != null ? (float)gameTime.ElapsedGameTime.TotalSeconds : 0.016f;
             _dynamicLightMap!.Render(GraphicsDevice, _spriteBatch, _camera3D,
-                _player.Position, 0.6f, 1.4f,
+                _player.Position, Player.CollisionWidth, Player.CollisionHeight,
                 mouse.X, mouse.Y, deltaSeconds);
         }
 

@@ -181,7 +181,7 @@ public static class GameSaveManager
         writer.Write(inventory.BackpackSize);
 
         // A backpack of 20 gives 30 slot records here.
-        int totalSlots = 10 + inventory.BackpackSize;
+        int totalSlots = Inventory.ToolbarSize + inventory.BackpackSize;
         writer.Write(totalSlots);
 
         for (int i = 0; i < totalSlots; i++)
@@ -302,19 +302,19 @@ public static class GameSaveManager
         // All three spatial layers
         for (int layer = 0; layer < 3; layer++)
         {
-            for (int y = 0; y < 16; y++)
-                for (int x = 0; x < 16; x++)
+            for (int y = 0; y < Chunk.Size; y++)
+                for (int x = 0; x < Chunk.Size; x++)
                     writer.Write((ushort)BlockType.Air);
         }
 
         // Damage grid
-        for (int y = 0; y < 16; y++)
-            for (int x = 0; x < 16; x++)
+        for (int y = 0; y < Chunk.Size; y++)
+            for (int x = 0; x < Chunk.Size; x++)
                 writer.Write(0f);
 
         // Natural wall bitmask
-        for (int y = 0; y < 16; y++)
-            for (int x = 0; x < 16; x++)
+        for (int y = 0; y < Chunk.Size; y++)
+            for (int x = 0; x < Chunk.Size; x++)
                 writer.Write(false);
     }
 
@@ -323,9 +323,9 @@ public static class GameSaveManager
         // Write all three spatial layers
         for (int layer = 0; layer < 3; layer++)
         {
-            for (int y = 0; y < 16; y++)
+            for (int y = 0; y < Chunk.Size; y++)
             {
-                for (int x = 0; x < 16; x++)
+                for (int x = 0; x < Chunk.Size; x++)
                 {
                     var blockLayer = (BlockLayer)layer;
                     var block = chunk.GetBlock(blockLayer, x, y);
@@ -335,13 +335,13 @@ public static class GameSaveManager
         }
 
         // Damage grid
-        for (int y = 0; y < 16; y++)
-            for (int x = 0; x < 16; x++)
+        for (int y = 0; y < Chunk.Size; y++)
+            for (int x = 0; x < Chunk.Size; x++)
                 writer.Write(chunk.GetFrontDamage(x, y));
 
         // Natural wall bitmask (replaces old placed-wall list for v16+)
-        for (int y = 0; y < 16; y++)
-            for (int x = 0; x < 16; x++)
+        for (int y = 0; y < Chunk.Size; y++)
+            for (int x = 0; x < Chunk.Size; x++)
                 writer.Write(chunk.IsNaturalWall(x, y));
     }
 
@@ -363,9 +363,9 @@ public static class GameSaveManager
                 int layerCount = version >= 15 ? 3 : 2;
                 for (int layer = 0; layer < layerCount; layer++)
                 {
-                    for (int y = 0; y < 16; y++)
+                    for (int y = 0; y < Chunk.Size; y++)
                     {
-                        for (int x = 0; x < 16; x++)
+                        for (int x = 0; x < Chunk.Size; x++)
                         {
                             var blockLayer = (BlockLayer)layer;
                             var block = (BlockType)reader.ReadUInt16();
@@ -375,9 +375,9 @@ public static class GameSaveManager
                 }
 
                 // Damage grid
-                for (int y = 0; y < 16; y++)
+                for (int y = 0; y < Chunk.Size; y++)
                 {
-                    for (int x = 0; x < 16; x++)
+                    for (int x = 0; x < Chunk.Size; x++)
                     {
                         float dmg = reader.ReadSingle();
                         // Zero or negative damage is not applied, which leaves the block
@@ -390,15 +390,15 @@ public static class GameSaveManager
                 if (version >= 16)
                 {
                     // Natural wall bitmask
-                    for (int y = 0; y < 16; y++)
-                        for (int x = 0; x < 16; x++)
+                    for (int y = 0; y < Chunk.Size; y++)
+                        for (int x = 0; x < Chunk.Size; x++)
                             chunk.SetNaturalWall(x, y, reader.ReadBoolean());
                 }
                 else
                 {
                     // v3-15: auto-derive natural walls from back layer
-                    for (int y = 0; y < 16; y++)
-                        for (int x = 0; x < 16; x++)
+                    for (int y = 0; y < Chunk.Size; y++)
+                        for (int x = 0; x < Chunk.Size; x++)
                         {
                             // Before v16 there was no stored mask, so every non-air back block
                             // counts as natural.
