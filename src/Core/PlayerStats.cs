@@ -279,7 +279,7 @@ namespace Buildaria.Core
 
             // Well fed: 96%+ hunger = health regen
             if (hungerPct >= 96f)
-                Health = Math.Clamp(Health + MaxHealth * ENERGY_DRAIN_IDLE * dt, 0f, MaxHealth);
+                Health = Math.Clamp(Health + MaxHealth * 0.1f * dt, 0f, MaxHealth);
             else if (hungerPct >= 85f)
                 Health = Math.Clamp(Health + MaxHealth * 0.05f * dt, 0f, MaxHealth); // 5% health/sec
 
