@@ -23,10 +23,10 @@ public class GameWorld
     public int LoadRadius { get; set; } = 3;
 
     /// <summary>Width of the world in block-space (chunks * 16).</summary>
-    public int WidthInBlocks => ChunksWide * 16;
+    public int WidthInBlocks => ChunksWide * Chunk.Size;
 
     /// <summary>Height of the world in block-space (chunks * 16).</summary>
-    public int HeightInBlocks => ChunksHigh * 16;
+    public int HeightInBlocks => ChunksHigh * Chunk.Size;
 
     /// <summary>The baseline surface Y for terrain generation. Set to 14 blocks below the 25% mark.</summary>
     public int BaseSurfaceY => (int)(HeightInBlocks * 0.25) + 14;
@@ -392,8 +392,8 @@ public class GameWorld
     {
         // The cast truncates toward zero, so positions between -16 and 0 still map to chunk 0.
         // Out-of-range chunks are filtered out below.
-        int playerChunkX = (int)playerPosition.X / 16;
-        int playerChunkY = (int)playerPosition.Y / 16;
+        int playerChunkX = (int)playerPosition.X / Chunk.Size;
+        int playerChunkY = (int)playerPosition.Y / Chunk.Size;
 
         var shouldLoad = new HashSet<(int, int)>();
 
@@ -435,10 +435,10 @@ public class GameWorld
         if (worldX < 0 || worldX >= WidthInBlocks || worldY < 0 || worldY >= HeightInBlocks)
             return BlockType.Air;
 
-        int chunkX = worldX / 16;
-        int chunkY = worldY / 16;
-        int localX = worldX % 16;
-        int localY = worldY % 16;
+        int chunkX = worldX / Chunk.Size;
+        int chunkY = worldY / Chunk.Size;
+        int localX = worldX % Chunk.Size;
+        int localY = worldY % Chunk.Size;
 
         if (_chunks.TryGetValue((chunkX, chunkY), out var chunk))
             return chunk.GetBlock(layer, localX, localY);
@@ -451,10 +451,10 @@ public class GameWorld
         if (worldX < 0 || worldX >= WidthInBlocks || worldY < 0 || worldY >= HeightInBlocks)
             return;
 
-        int chunkX = worldX / 16;
-        int chunkY = worldY / 16;
-        int localX = worldX % 16;
-        int localY = worldY % 16;
+        int chunkX = worldX / Chunk.Size;
+        int chunkY = worldY / Chunk.Size;
+        int localX = worldX % Chunk.Size;
+        int localY = worldY % Chunk.Size;
 
         if (_chunks.TryGetValue((chunkX, chunkY), out var chunk))
             chunk.SetBlock(layer, localX, localY, type);
@@ -465,16 +465,16 @@ public class GameWorld
     public bool IsNaturalWall(int worldX, int worldY)
     {
         if (worldX < 0 || worldX >= WidthInBlocks || worldY < 0 || worldY >= HeightInBlocks) return false;
-        int chunkX = worldX / 16, chunkY = worldY / 16;
-        int localX = worldX % 16, localY = worldY % 16;
+        int chunkX = worldX / Chunk.Size, chunkY = worldY / Chunk.Size;
+        int localX = worldX % Chunk.Size, localY = worldY % Chunk.Size;
         return _chunks.TryGetValue((chunkX, chunkY), out var chunk) && chunk.IsNaturalWall(localX, localY);
     }
 
     public void SetNaturalWall(int worldX, int worldY, bool natural)
     {
         if (worldX < 0 || worldX >= WidthInBlocks || worldY < 0 || worldY >= HeightInBlocks) return;
-        int chunkX = worldX / 16, chunkY = worldY / 16;
-        int localX = worldX % 16, localY = worldY % 16;
+        int chunkX = worldX / Chunk.Size, chunkY = worldY / Chunk.Size;
+        int localX = worldX % Chunk.Size, localY = worldY % Chunk.Size;
         if (_chunks.TryGetValue((chunkX, chunkY), out var chunk))
             chunk.SetNaturalWall(localX, localY, natural);
     }
@@ -486,10 +486,10 @@ public class GameWorld
         if (worldX < 0 || worldX >= WidthInBlocks || worldY < 0 || worldY >= HeightInBlocks)
             return 0f;
 
-        int chunkX = worldX / 16;
-        int chunkY = worldY / 16;
-        int localX = worldX % 16;
-        int localY = worldY % 16;
+        int chunkX = worldX / Chunk.Size;
+        int chunkY = worldY / Chunk.Size;
+        int localX = worldX % Chunk.Size;
+        int localY = worldY % Chunk.Size;
 
         if (_chunks.TryGetValue((chunkX, chunkY), out var chunk))
             return chunk.GetFrontDamage(localX, localY);
@@ -502,10 +502,10 @@ public class GameWorld
         if (worldX < 0 || worldX >= WidthInBlocks || worldY < 0 || worldY >= HeightInBlocks)
             return;
 
-        int chunkX = worldX / 16;
-        int chunkY = worldY / 16;
-        int localX = worldX % 16;
-        int localY = worldY % 16;
+        int chunkX = worldX / Chunk.Size;
+        int chunkY = worldY / Chunk.Size;
+        int localX = worldX % Chunk.Size;
+        int localY = worldY % Chunk.Size;
 
         if (_chunks.TryGetValue((chunkX, chunkY), out var chunk))
             chunk.SetFrontDamage(localX, localY, damage);

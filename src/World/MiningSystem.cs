@@ -184,14 +184,14 @@ namespace Buildaria.World
             _world.SetBlock(_miningLayer, _miningX, _miningY, BlockType.Air);
             _world.SetFrontDamage(_miningX, _miningY, 0f);
             // Mark this chunk + any adjacent chunk whose light may be affected by the removed block
-            int cx = _miningX / 16;
-            int cy = _miningY / 16;
+            int cx = _miningX / Chunk.Size;
+            int cy = _miningY / Chunk.Size;
             Chunk chunk = _world.GetChunk(cx, cy);
             if (chunk != null)
             {
                 chunk.MarkDirty();
-                int lx = _miningX % 16;
-                int ly = _miningY % 16;
+                int lx = _miningX % Chunk.Size;
+                int ly = _miningY % Chunk.Size;
                 // A block on a chunk edge can change light in the neighbouring chunk, so that
                 // neighbour is marked dirty too; a missing neighbour is skipped.
                 if (lx == 0) _world.GetChunk(cx - 1, cy)?.MarkDirty();
@@ -314,14 +314,14 @@ namespace Buildaria.World
             _world.SetBlock(layer, blockX, blockY, toPlace);
 
             // Mark affected chunk dirty
-            int cx = blockX / 16;
-            int cy = blockY / 16;
+            int cx = blockX / Chunk.Size;
+            int cy = blockY / Chunk.Size;
             Chunk chunk = _world.GetChunk(cx, cy);
             if (chunk != null) chunk.MarkDirty();
 
             // Mark the chunk above/below/left/right if the block is at their edge
-            int localX = blockX % 16;
-            int localY = blockY % 16;
+            int localX = blockX % Chunk.Size;
+            int localY = blockY % Chunk.Size;
             // Neighbour chunks are dirtied even when this chunk is missing, unlike CompleteMining,
             // which dirties neighbours only when its own chunk exists.
             if (localX == 0) { Chunk c = _world.GetChunk(cx - 1, cy); c?.MarkDirty(); }

@@ -607,12 +607,12 @@ namespace Buildaria.World
             Random chunkRandom = new Random(_seed + (chunk.ChunkX * 1000) + chunk.ChunkY);
 
             // Chunks are assumed to be 16×16 blocks starting at WorldX and WorldY.
-            for (int x = 0; x < 16; x++)
+            for (int x = 0; x < Chunk.Size; x++)
             {
                 int worldX = chunk.WorldX + x;
                 int surfaceY = GetSurfaceHeight(worldX);
 
-                for (int y = 0; y < 16; y++)
+                for (int y = 0; y < Chunk.Size; y++)
                 {
                     int worldY = chunk.WorldY + y;
 
