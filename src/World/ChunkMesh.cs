@@ -163,11 +163,11 @@ namespace Buildaria.World
 
             // An inset of 0.001 in UV units, not measured in texels, so its size in pixels depends
             // on the atlas dimensions.
-            float halfPixelInAtlas = 0.001f;
-            minU += halfPixelInAtlas;
-            minV += halfPixelInAtlas;
-            maxU -= halfPixelInAtlas;
-            maxV -= halfPixelInAtlas;
+            float uvInset = 0.001f;
+            minU += uvInset;
+            minV += uvInset;
+            maxU -= uvInset;
+            maxV -= uvInset;
 
             Vector2 texBL = new Vector2(minU, maxV);
             Vector2 texBR = new Vector2(maxU, maxV);

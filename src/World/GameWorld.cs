@@ -335,12 +335,12 @@ public class GameWorld
 
         // Pixels: Front layer if there's a block, otherwise Back layer rendered darker.
         // PNG format: each row begins with a filter byte, then 3 bytes per pixel (RGB).
-        int chunkWidthPlusFilter = width * 3 + 1;
-        byte[] pixels = new byte[chunkWidthPlusFilter * height];
+        int rowStride = width * 3 + 1;
+        byte[] pixels = new byte[rowStride * height];
 
         for (int y = 0; y < height; y++)
         {
-            int rowOffset = y * chunkWidthPlusFilter;
+            int rowOffset = y * rowStride;
             pixels[rowOffset] = 0; // filter byte: None
             int i = rowOffset + 1;
 

@@ -254,8 +254,8 @@ namespace Buildaria.World
             Random oreRandom = new Random(_seed + 7771);
 
             // --- Common (C) ---
-            var ironStrata1 = new[] { (BlockType.Sandstone, 1f), (BlockType.Cobblestone, 1f), (BlockType.Slate, 1f), (BlockType.Limestone, 1f), (BlockType.Marble, 0.75f), (BlockType.Shale, 0.75f), (BlockType.Granite, 0.75f), (BlockType.Travertine, 0.5f), (BlockType.Tuff, 0.5f), (BlockType.Basalt, 0.25f), (BlockType.Magma, 0.25f) };
-            SpawnStrataVein(world, BlockType.CoalOre, 120, 6, 18, ironStrata1, 15000, oreRandom);
+            var coalStrata = new[] { (BlockType.Sandstone, 1f), (BlockType.Cobblestone, 1f), (BlockType.Slate, 1f), (BlockType.Limestone, 1f), (BlockType.Marble, 0.75f), (BlockType.Shale, 0.75f), (BlockType.Granite, 0.75f), (BlockType.Travertine, 0.5f), (BlockType.Tuff, 0.5f), (BlockType.Basalt, 0.25f), (BlockType.Magma, 0.25f) };
+            SpawnStrataVein(world, BlockType.CoalOre, 120, 6, 18, coalStrata, 15000, oreRandom);
             SpawnStrataVein(world, BlockType.AluminumOre, 90, 8, 22, new[] { (BlockType.Dirt, 0.25f), (BlockType.Sandstone, 1f), (BlockType.Cobblestone, 1f), (BlockType.Slate, 0.5f) }, 15000, oreRandom);
             SpawnStrataVein(world, BlockType.CopperOre, 75, 6, 14, new[] { (BlockType.Sandstone, 0.5f), (BlockType.Cobblestone, 1f), (BlockType.Slate, 1f), (BlockType.Limestone, 0.5f) }, 15000, oreRandom);
             SpawnStrataVein(world, BlockType.IronOre, 70, 8, 22, new[] { (BlockType.Cobblestone, 0.5f), (BlockType.Slate, 1f), (BlockType.Limestone, 1f), (BlockType.Marble, 0.5f) }, 15000, oreRandom);
@@ -430,8 +430,8 @@ namespace Buildaria.World
             int segments = rand.Next(80, 900);
             double wanderAmount = 0.55;       // max angle wander per segment
             double maxTurnDegrees = 40.0;     // max bend angle in any direction
-            int minHeight = 1;
-            int maxDepth = 10;                // max tunnel thickness
+            int minThickness = 1;
+            int maxThickness = 10;            // max tunnel thickness
 
             // Start with a thickness of 1
             int thickness = 1;
@@ -506,8 +506,8 @@ namespace Buildaria.World
                     // Grow or shrink the thickness by one block
                     thickness += rand.Next(0, 2) == 0 ? -1 : 1;
 
-                    // Clamp thickness between minHeight (1) and maxDepth (10)
-                    thickness = Math.Clamp(thickness, minHeight, maxDepth);
+                    // Clamp thickness between minThickness (1) and maxThickness (10)
+                    thickness = Math.Clamp(thickness, minThickness, maxThickness);
                 }
             }
         }
@@ -702,19 +702,19 @@ namespace Buildaria.World
             }
 
             // 3. Try placement, pre-screening structural safety with fallbacks
-            int rollingLakesCarved = 0;
+            int lakesCarved = 0;
 
             foreach (int anchorX in placedAnchorPoints)
             {
                 // Prefer wide/deep lakes (halfWidth 7 to 17, maxDepth 5 to 10)
                 if (TryPlaceLake(world, anchorX, lakeRandom.Next(7, 18), lakeRandom.Next(5, 11)))
                 {
-                    rollingLakesCarved++;
+                    lakesCarved++;
                 }
             }
 
             // 4. Ultimate Backup: If zero lakes were carved across the map, fall back to the flattest, most stable terrain
-            if (rollingLakesCarved == 0)
+            if (lakesCarved == 0)
             {
                 int minSeparation = 10;
                 var flatnessIndices = new List<(int x, float localVariance)>();
@@ -1057,7 +1057,7 @@ namespace Buildaria.World
 
             // The scan stops five rows above the bottom of the world, regardless of the lava map,
             // so rows near or inside lava can still match if open.
-            int magmaStartY = _worldHeight - 5; // 5 blocks above the bottom of the world
+            int scanEndY = _worldHeight - 5; // 5 blocks above the bottom of the world
 
             int currentX = 10;
             while (currentX < _worldWidth - 10)
@@ -1069,13 +1069,13 @@ namespace Buildaria.World
                 if (currentX >= _worldWidth - 10) break;
 
                 int surfaceY = _surfaceHeightMap[currentX];
-                int skyStartY = surfaceY + 4; // 4 blocks below the surface
+                int scanStartY = surfaceY + 4; // 4 blocks below the surface
 
                 // This skips columns whose surface is so deep that no rows remain to scan.
-                if (magmaStartY <= skyStartY) continue;
+                if (scanEndY <= scanStartY) continue;
 
                 List<int> stoneSpawners = new List<int>();
-                for (int y = skyStartY; y < magmaStartY; y++)
+                for (int y = scanStartY; y < scanEndY; y++)
                 {
                     BlockType front = world.GetBlock(BlockLayer.Front, currentX, y);
                     BlockType backBlock = world.GetBlock(BlockLayer.Back, currentX, y);
@@ -1093,7 +1093,7 @@ namespace Buildaria.World
                     // The chosen row is placed between 0 at the top of the scan and 1 at its
                     // bottom. For example, a scan from row 300 to 900 puts row 600 at 0.5, which
                     // selects SpawnerFlyingMob2.
-                    float depthNormal = (float)(chosenY - skyStartY) / (float)(magmaStartY - skyStartY);
+                    float depthNormal = (float)(chosenY - scanStartY) / (float)(scanEndY - scanStartY);
 
                     BlockType chosenBlock;
                     // The scan is split into four equal quarters, with a different spawner type in
@@ -1496,7 +1496,7 @@ namespace Buildaria.World
 
             // A single low-frequency noise value decides for the whole column whether the spiking
             // rule applies, so that mode switches on and off over wide spans of columns.
-            float typeBQueueNormal = Noise1D(worldX, 0.0009, 6100);
+            float spikingRuleNoise = Noise1D(worldX, 0.0009, 6100);
             for (int i = 0; i < StrataOrder.Length; i++)
             {
                 // Each stratum samples noise at its own shifted position and seed, so layers
@@ -1508,7 +1508,7 @@ namespace Buildaria.World
                 float multiplier = 0.5f + noise1 * 1.4f;
 
                 // Apply Type B random spiking rule (0.0009 frequency)
-                if (typeBQueueNormal > 0.5f)
+                if (spikingRuleNoise > 0.5f)
                 {
                     // Increase base weight multiplier by 68% to expand spread
                     multiplier *= 1.68f;
