@@ -324,10 +324,10 @@ namespace Buildaria.World
             int localY = blockY % Chunk.Size;
             // Neighbour chunks are dirtied even when this chunk is missing, unlike CompleteMining,
             // which dirties neighbours only when its own chunk exists.
-            if (localX == 0) { Chunk c = _world.GetChunk(cx - 1, cy); c?.MarkDirty(); }
-            if (localX == 15) { Chunk c = _world.GetChunk(cx + 1, cy); c?.MarkDirty(); }
-            if (localY == 0) { Chunk c = _world.GetChunk(cx, cy - 1); c?.MarkDirty(); }
-            if (localY == 15) { Chunk c = _world.GetChunk(cx, cy + 1); c?.MarkDirty(); }
+            if (localX == 0) _world.GetChunk(cx - 1, cy)?.MarkDirty();
+            if (localX == 15) _world.GetChunk(cx + 1, cy)?.MarkDirty();
+            if (localY == 0) _world.GetChunk(cx, cy - 1)?.MarkDirty();
+            if (localY == 15) _world.GetChunk(cx, cy + 1)?.MarkDirty();
 
             // Consume one block from selected stack
             _inventory.RemoveFromSelected(1);

@@ -829,7 +829,7 @@ namespace Buildaria.World
             }
 
             // Permit ice in frigid temperature zones (surface height <= 81)
-            bool isFrigidLake = _surfaceHeightMap[centerX] <= 81;
+            bool isFrigidLake = _surfaceHeightMap[centerX] <= WorldTemperature.ColdMaxY;
 
             // 2. Carve water across the safe trough
             for (int dx = -halfWidth; dx <= halfWidth; dx++)
@@ -968,7 +968,7 @@ namespace Buildaria.World
                     continue;
 
                 // The upper bound is exclusive, so tree types 0 to 12 are chosen.
-                TreeType selectedType = (TreeType)(byte)treeRandom.Next(0, 13);
+                TreeType selectedType = (TreeType)treeRandom.Next(0, 13);
                 TreeInstance candidate = new TreeInstance { X = x, Y = treeY, Type = selectedType };
 
                 if (treeManager.CanPlant(x, treeY, selectedType, world))
@@ -1093,7 +1093,7 @@ namespace Buildaria.World
                     // The chosen row is placed between 0 at the top of the scan and 1 at its
                     // bottom. For example, a scan from row 300 to 900 puts row 600 at 0.5, which
                     // selects SpawnerFlyingMob2.
-                    float depthNormal = (float)(chosenY - scanStartY) / (float)(scanEndY - scanStartY);
+                    float depthNormal = (float)(chosenY - scanStartY) / (scanEndY - scanStartY);
 
                     BlockType chosenBlock;
                     // The scan is split into four equal quarters, with a different spawner type in
@@ -1644,7 +1644,7 @@ namespace Buildaria.World
             // The scale factor maps the smoothed sum onto the exact depth. For example, a sum of
             // 95 against a depth of 100 gives 1.0526, and each layer is then floored and topped up
             // by largest remainder as in BuildColumnStrataThicknesses.
-            float scale = (float)totalStoneDepth / (float)currentSum;
+            float scale = (float)totalStoneDepth / currentSum;
             int assigned = 0;
             float[] fractionalRemainders = new float[thicknesses.Length];
 
