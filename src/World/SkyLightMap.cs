@@ -1,4 +1,3 @@
-using Buildaria;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System;
