@@ -269,7 +269,7 @@ public class WorldRenderer3D
         float scaledH = layer.Texture.Height * scale;
 
         // Position: align to top or bottom, then apply custom Y offset
-        float y = (int)layer.Align == (int)YAlign.Top
+        float y = layer.Align == YAlign.Top
             ? layer.Offset
             : screenHeight - scaledH - layer.Offset;
 
@@ -327,12 +327,12 @@ public class WorldRenderer3D
 
         Rectangle visibleBox = camera.GetVisibleBlockBounds();
         // Chunks are 16 blocks square; every chunk-to-block conversion here assumes that size.
-        int startChunkX = Math.Max(0, visibleBox.Left / 16);
+        int startChunkX = Math.Max(0, visibleBox.Left / Chunk.Size);
         // The end bounds are exclusive, hence the +1: a right edge at block 40 gives chunk 2, and
         // the loop must include it, so the end is 3, clamped to the world's chunk count.
-        int endChunkX = Math.Min(_world.ChunksWide, (visibleBox.Right / 16) + 1);
-        int startChunkY = Math.Max(0, visibleBox.Top / 16);
-        int endChunkY = Math.Min(_world.ChunksHigh, (visibleBox.Bottom / 16) + 1);
+        int endChunkX = Math.Min(_world.ChunksWide, (visibleBox.Right / Chunk.Size) + 1);
+        int startChunkY = Math.Max(0, visibleBox.Top / Chunk.Size);
+        int endChunkY = Math.Min(_world.ChunksHigh, (visibleBox.Bottom / Chunk.Size) + 1);
 
         for (int cy = startChunkY; cy < endChunkY; cy++)
         {
@@ -386,14 +386,14 @@ public class WorldRenderer3D
         int py = -(int)_pointLight.Position.Y;
         // The reach adds one chunk width (16) to the radius so a chunk only partly inside the
         // light circle is still drawn into the shadow map.
-        int lightReach = (int)_pointLight.Radius + 16;
+        int lightReach = (int)_pointLight.Radius + Chunk.Size;
 
         // Integer division truncates toward zero, so a negative start such as (-5)/16 gives 0
         // rather than -1; the Math.Max clamp keeps the range inside the world either way.
-        int startChunkX = Math.Max(0, (px - lightReach) / 16);
-        int endChunkX = Math.Min(_world.ChunksWide, (px + lightReach) / 16 + 1);
-        int startChunkY = Math.Max(0, (py - lightReach) / 16);
-        int endChunkY = Math.Min(_world.ChunksHigh, (py + lightReach) / 16 + 1);
+        int startChunkX = Math.Max(0, (px - lightReach) / Chunk.Size);
+        int endChunkX = Math.Min(_world.ChunksWide, (px + lightReach) / Chunk.Size + 1);
+        int startChunkY = Math.Max(0, (py - lightReach) / Chunk.Size);
+        int endChunkY = Math.Min(_world.ChunksHigh, (py + lightReach) / Chunk.Size + 1);
 
         _pointLight.BeginShadowMapPass(graphicsDevice, _blockRenderer.TextureAtlas);
 
@@ -424,10 +424,10 @@ public class WorldRenderer3D
 
         Rectangle visibleBox = camera.GetVisibleBlockBounds();
 
-        int startChunkX = Math.Max(0, visibleBox.Left / 16);
-        int endChunkX = Math.Min(_world.ChunksWide, (visibleBox.Right / 16) + 1);
-        int startChunkY = Math.Max(0, visibleBox.Top / 16);
-        int endChunkY = Math.Min(_world.ChunksHigh, (visibleBox.Bottom / 16) + 1);
+        int startChunkX = Math.Max(0, visibleBox.Left / Chunk.Size);
+        int endChunkX = Math.Min(_world.ChunksWide, (visibleBox.Right / Chunk.Size) + 1);
+        int startChunkY = Math.Max(0, visibleBox.Top / Chunk.Size);
+        int endChunkY = Math.Min(_world.ChunksHigh, (visibleBox.Bottom / Chunk.Size) + 1);
 
         // Mark cover map for rebuild if chunks changed
         bool hasDirtyChunks = _shadowPassRebuiltChunks;
@@ -757,10 +757,10 @@ public class WorldRenderer3D
         if (_wallObjectEffect == null)
             return;
 
-        int startBlockX = startChunkX * 16;
-        int endBlockX = endChunkX * 16;
-        int startBlockY = startChunkY * 16;
-        int endBlockY = endChunkY * 16;
+        int startBlockX = startChunkX * Chunk.Size;
+        int endBlockX = endChunkX * Chunk.Size;
+        int startBlockY = startChunkY * Chunk.Size;
+        int endBlockY = endChunkY * Chunk.Size;
 
         _wallObjectEffect.View = camera.ViewMatrix;
         _wallObjectEffect.Projection = camera.ProjectionMatrix;
