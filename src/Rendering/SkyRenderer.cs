@@ -183,11 +183,11 @@ public class SkyRenderer
 
         // Clouds are spread evenly over 8000 units with up to 600 of jitter; with 4 clouds that
         // gives starts near 0, 2000, 4000 and 6000.
-        float spacing  = index * (8000f / total) + (float)rng.NextDouble() * 600f;
+        float worldX   = index * (8000f / total) + (float)rng.NextDouble() * 600f;
         // The offset is always at least one block below the layer's band: between 1 and
         // YVarianceBlocks blocks down.
         int   yOffset  = rng.Next(1, def.YVarianceBlocks + 1) * def.BlockSize;
-        return new Cloud(spacing, width, hInts, yOffset);
+        return new Cloud(worldX, width, hInts, yOffset);
     }
 
     // ──────────────────────────────────────────────
@@ -355,13 +355,13 @@ public class SkyRenderer
 
             // Columns at either end or beside a gap are drawn in one colour with no shadow block;
             // the c == Cols - 1 test must come before Heights[c + 1] to stay in bounds.
-            bool isTopmost    = c == 0 || c == cloud.Cols - 1
+            bool isEdge       = c == 0 || c == cloud.Cols - 1
                                 || cloud.Heights[c + 1] == 0
                                 || (c > 0 && cloud.Heights[c - 1] == 0);
 
             // Tall columns draw h - 1 blocks in the main colour and one shadow block, which
             // together fill the full height h.
-            if (h > 1 && !isTopmost)
+            if (h > 1 && !isEdge)
             {
                 // Tall column: main body + shadow at base
                 sb.Draw(_pixel, new Vector2(cx, cy), null, color,
@@ -375,7 +375,7 @@ public class SkyRenderer
             }
             else
             {
-                // Single-height or topmost column — just use main color
+                // Single-height or edge column — just use main color
                 sb.Draw(_pixel, new Vector2(cx, cy), null, color,
                         0f, Vector2.Zero, new Vector2(blockSize, h * blockSize),
                         SpriteEffects.None, 0f);
