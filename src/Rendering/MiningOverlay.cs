@@ -219,7 +219,7 @@ namespace Buildaria.Rendering
             }
             
             // Fingertip outline at y=0
-            foreach (int fx in new int[] { 4, 6, 8, 11 })
+            foreach (int fx in fingerColumns)
             {
                 // Uses the same finger columns as the rows below so each tip outline sits exactly
                 // over its two-pixel finger.
@@ -256,7 +256,7 @@ namespace Buildaria.Rendering
             
             // 10% steps pick a stage: 0.05 gives stage 0, 0.35 gives 3; clamping keeps 1.0 and
             // above on stage 9.
-            int stage = Math.Clamp((int)(progress * 10), 0, 9);
+            int stage = Math.Clamp((int)(progress * CrackStages), 0, 9);
             var crackTexture = _crackTextures![stage];
             
             // Calculate screen position
