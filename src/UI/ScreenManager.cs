@@ -1,7 +1,5 @@
-using Buildaria.Rendering;
 using Buildaria.UI.Input;
 using Buildaria.UI.Screens;
-using Buildaria.World;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;

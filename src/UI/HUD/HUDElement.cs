@@ -1,4 +1,3 @@
-using System;
 using Buildaria.Core;
 using Buildaria.UI.Input;
 using Buildaria.UI.Screens;
