@@ -131,7 +131,7 @@ public sealed class UITextArea
             : new Color(80, 80, 80);
 
         spriteBatch.Draw(pixel, Bounds, backgroundColor * alpha);
-        DrawBorder(spriteBatch, pixel, Bounds, borderColor * alpha, t: 2);
+        DrawBorder(spriteBatch, pixel, Bounds, borderColor * alpha, thickness: 2);
 
         int textWidth = Bounds.Width - (Padding * 2);
         // Height 100 gives (100 - 16) / 20 = 4 visible lines.
@@ -232,11 +232,11 @@ public sealed class UITextArea
         return lines;
     }
 
-    private static void DrawBorder(SpriteBatch spriteBatch, Texture2D pixel, Rectangle b, Color color, int t)
+    private static void DrawBorder(SpriteBatch spriteBatch, Texture2D pixel, Rectangle bounds, Color color, int thickness)
     {
-        spriteBatch.Draw(pixel, new Rectangle(b.X, b.Y, b.Width, t), color);
-        spriteBatch.Draw(pixel, new Rectangle(b.X, b.Bottom - t, b.Width, t), color);
-        spriteBatch.Draw(pixel, new Rectangle(b.X, b.Y, t, b.Height), color);
-        spriteBatch.Draw(pixel, new Rectangle(b.Right - t, b.Y, t, b.Height), color);
+        spriteBatch.Draw(pixel, new Rectangle(bounds.X, bounds.Y, bounds.Width, thickness), color);
+        spriteBatch.Draw(pixel, new Rectangle(bounds.X, bounds.Bottom - thickness, bounds.Width, thickness), color);
+        spriteBatch.Draw(pixel, new Rectangle(bounds.X, bounds.Y, thickness, bounds.Height), color);
+        spriteBatch.Draw(pixel, new Rectangle(bounds.Right - thickness, bounds.Y, thickness, bounds.Height), color);
     }
 }
