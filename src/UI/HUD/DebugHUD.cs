@@ -106,8 +106,8 @@ public class DebugHUD : HUDElement
         if (_player != null && _world != null)
         {
             // Show the foot block info: the block that the player's hitbox bottom touches
-            const float playerHitboxWidth = 0.6f;
-            const float playerTopYOffset   = 1.4f;
+            const float playerHitboxWidth = Player.CollisionWidth;
+            const float playerTopYOffset   = Player.CollisionHeight;
             const float footBoundaryBias   = 0.05f;
 
             // The foot column is the horizontal centre of a 0.6-wide hitbox. For example, X = 10.0
