@@ -98,14 +98,14 @@ public class ToolbarHUD : HUDElement
         if (!IsVisible || _inventory == null) return;
 
         // 10*50 + 9*2 + 4*2 = 526 px, so on a 1280-wide screen the first slot starts at x = 377.
-        int toolbarWidth = 10 * SlotSize + 9 * SlotSpacing + SlotPadding * 2;
+        int toolbarWidth = Inventory.ToolbarSize * SlotSize + 9 * SlotSpacing + SlotPadding * 2;
         int x = (ScreenWidth - toolbarWidth) / 2;
         int y = ScreenHeight - SlotSize - 20;
 
         var mousePos = Mouse.GetState();
         Items.Item hoveredItem = null;
 
-        for (int i = 0; i < 10; i++)
+        for (int i = 0; i < Inventory.ToolbarSize; i++)
         {
             int slotX = x + i * (SlotSize + SlotSpacing);
             int slotY = y;
