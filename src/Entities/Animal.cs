@@ -212,15 +212,15 @@ public class Animal
 
         // Flee when the player is within flee distance. Aggressive mobs
         // charge instead whenever the player is near enough.
-        float pd = Vector2.Distance(Position, playerPos);
+        float playerDistance = Vector2.Distance(Position, playerPos);
         // Entering Chasing is checked before Fleeing, and Fleeing never overrides Chasing, so an
         // aggressive mob within chase range never flees while the player stays close.
-        if (_isAggressive && pd < _chaseDistance && State != AnimalState.Chasing)
+        if (_isAggressive && playerDistance < _chaseDistance && State != AnimalState.Chasing)
         {
             State = AnimalState.Chasing;
             _direction = Position.X < playerPos.X ? 1f : -1f;
         }
-        else if (pd < _fleeDistance && State != AnimalState.Fleeing && State != AnimalState.Chasing)
+        else if (playerDistance < _fleeDistance && State != AnimalState.Fleeing && State != AnimalState.Chasing)
         {
             State = AnimalState.Fleeing;
             _direction = Position.X > playerPos.X ? 1f : -1f;
@@ -446,9 +446,9 @@ public class Animal
         {
             int blockX = (int)Math.Floor(x);
             int blockY = (int)Math.Floor(probeY);
-            bool blockExists = BlockProperties.IsSolid(_world.GetBlock(BlockLayer.Front, blockX, blockY));
+            bool isSolid = BlockProperties.IsSolid(_world.GetBlock(BlockLayer.Front, blockX, blockY));
 
-            if (blockExists)
+            if (isSolid)
             {
                 // Snap to the block top only when we're genuinely penetrating it. Adding a
                 // step-up allowance used to teleport the animal a whole tile up onto a block
