@@ -220,8 +220,8 @@ namespace Buildaria.Entities
             {
                 // While clipped to a ladder and not moving vertically, the 3D animator receives
                 // zero time, which freezes the climb pose instead of looping it.
-                bool isClimbing = IsClimbing && Math.Abs(Velocity.Y) < 0.1f;
-                _animator.Update(isClimbing ? 0f : dt);
+                bool isPausedOnLadder = IsClimbing && Math.Abs(Velocity.Y) < 0.1f;
+                _animator.Update(isPausedOnLadder ? 0f : dt);
                 
                 // Climbing takes priority, then airborne, then walking. Walking needs both
                 // horizontal speed above 0.1 and ground contact.
