@@ -256,10 +256,9 @@ namespace Buildaria.Entities
                 if (IsSolid(_world.GetBlock(BlockLayer.Front, tileX, tileY)))
                 {
                     // Snap player to exact ground surface to prevent floating/clipping over gaps
-                    float surfaceY = (float)tileY;
-                    float playerBottom = bottom;
+                    float surfaceY = tileY;
                     // Only snap if the player is within 0.1 blocks of the surface (prevents snapping from high falls below ground)
-                    if (playerBottom > surfaceY - 0.1f && playerBottom < surfaceY + GroundCheckTolerance + 0.1f)
+                    if (bottom > surfaceY - 0.1f && bottom < surfaceY + GroundCheckTolerance + 0.1f)
                     {
                         // Puts the bottom of the box exactly on the surface row, so the next frame
                         // reads grounded again and gravity is not applied.
