@@ -441,7 +441,7 @@ namespace Buildaria.Entities
             Vector3 charWorldPos = new Vector3(
                 Position.X + CollisionWidth / 2f,
                 -(Position.Y + CollisionHeight),
-                0.5f); // slightly forward of block plane
+                CharacterDefinition.CharacterZ); // slightly forward of block plane
 
             // Offset X to the center of the hitbox
             charWorldPos.X = Position.X + 0.3f; // roughly center of hitbox
