@@ -155,9 +155,9 @@ namespace Buildaria.Entities
         {
             // groundY itself is solid; these are the two cells above it, which must both be air
             // for the animal's body.
-            var ground = _world.GetBlock(BlockLayer.Front, x, groundY - 1);
+            var feet = _world.GetBlock(BlockLayer.Front, x, groundY - 1);
             var above = _world.GetBlock(BlockLayer.Front, x, groundY - 2);
-            return ground == BlockType.Air && above == BlockType.Air;
+            return feet == BlockType.Air && above == BlockType.Air;
         }
 
         /// <summary>
