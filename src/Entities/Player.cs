@@ -220,8 +220,8 @@ namespace Buildaria.Entities
             {
                 // While clipped to a ladder and not moving vertically, the 3D animator receives
                 // zero time, which freezes the climb pose instead of looping it.
-                bool isClimbing = IsClimbing && Math.Abs(Velocity.Y) < 0.1f;
-                _animator.Update(isClimbing ? 0f : dt);
+                bool isPausedOnLadder = IsClimbing && Math.Abs(Velocity.Y) < 0.1f;
+                _animator.Update(isPausedOnLadder ? 0f : dt);
                 
                 // Climbing takes priority, then airborne, then walking. Walking needs both
                 // horizontal speed above 0.1 and ground contact.
@@ -256,10 +256,9 @@ namespace Buildaria.Entities
                 if (IsSolid(_world.GetBlock(BlockLayer.Front, tileX, tileY)))
                 {
                     // Snap player to exact ground surface to prevent floating/clipping over gaps
-                    float surfaceY = (float)tileY;
-                    float playerBottom = bottom;
+                    float surfaceY = tileY;
                     // Only snap if the player is within 0.1 blocks of the surface (prevents snapping from high falls below ground)
-                    if (playerBottom > surfaceY - 0.1f && playerBottom < surfaceY + GroundCheckTolerance + 0.1f)
+                    if (bottom > surfaceY - 0.1f && bottom < surfaceY + GroundCheckTolerance + 0.1f)
                     {
                         // Puts the bottom of the box exactly on the surface row, so the next frame
                         // reads grounded again and gravity is not applied.
@@ -442,7 +441,7 @@ namespace Buildaria.Entities
             Vector3 charWorldPos = new Vector3(
                 Position.X + CollisionWidth / 2f,
                 -(Position.Y + CollisionHeight),
-                0.5f); // slightly forward of block plane
+                CharacterDefinition.CharacterZ); // slightly forward of block plane
 
             // Offset X to the center of the hitbox
             charWorldPos.X = Position.X + 0.3f; // roughly center of hitbox
