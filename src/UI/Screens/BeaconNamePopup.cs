@@ -1,5 +1,4 @@
 using System;
-using Buildaria.Core;
 using Buildaria.UI.Controls;
 using Buildaria.UI.Input;
 using Microsoft.Xna.Framework;

@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Microsoft.Xna.Framework.Input;
 using Buildaria.UI.Input;
 
 namespace Buildaria.UI.Screens;

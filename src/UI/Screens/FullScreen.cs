@@ -1,8 +1,5 @@
-using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using FontStashSharp;
-using Buildaria.UI.Input;
 
 namespace Buildaria.UI.Screens;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using Buildaria.Core;
 using Buildaria.Entities;
 using Buildaria.Items;
@@ -7,7 +6,6 @@ using Buildaria.UI.Input;
 using Buildaria.Rendering;
 using Buildaria.World;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;

@@ -4,8 +4,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Buildaria.Core;
-using Buildaria.UI;
-using Buildaria.UI.Input;
 
 namespace Buildaria.UI.Screens;
 

@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Buildaria.UI;
 
 namespace Buildaria.UI.Screens;
 

@@ -5,7 +5,6 @@ using System.Text.Json;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
-using FontStashSharp;
 using Buildaria.UI.Input;
 
 namespace Buildaria.UI.Screens

@@ -3,7 +3,6 @@ using Buildaria.UI.Controls;
 using Buildaria.UI.Input;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using FontStashSharp;
 using System.IO;
 
 namespace Buildaria.UI.Screens

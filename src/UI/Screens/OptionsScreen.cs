@@ -1,6 +1,5 @@
 using Buildaria.Core;
 using Buildaria.UI.Input;
-using FontStashSharp;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System;

@@ -1,9 +1,5 @@
-using System;
-using System.Linq;
-using Buildaria.Core;
 using Buildaria.UI.Input;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 

@@ -1,4 +1,3 @@
-using System;
 using System.Diagnostics;
 using Buildaria.UI.Controls;
 using Buildaria.UI.Input;
