@@ -129,7 +129,7 @@ public class GameplayScreen : Screen
                 // blocks/s it stays at 0.15 s.
                 _stepTimer = System.Math.Clamp(1.1f / System.Math.Abs(Player.Velocity.X), 0.15f, 0.30f);
                 int footBlockX = (int)System.Math.Floor(Player.Position.X + 0.3f);
-                int footBlockY = (int)System.Math.Floor(Player.Position.Y + 1.4f);
+                int footBlockY = (int)System.Math.Floor(Player.Position.Y + Player.CollisionHeight);
                 BlockType footBlock = World?.GetBlock(BlockLayer.Front, footBlockX, footBlockY) ?? BlockType.Air;
                 string stepSound = footBlock switch
                 {
@@ -444,7 +444,7 @@ public class GameplayScreen : Screen
         PlayerStats.IsRunning = Player.IsRunning;
         PlayerStats.IsMining = MiningSystem?.IsMining ?? false;
 
-        PlayerStats.Update(deltaTime, Player.Position, 0.6f, 1.4f);
+        PlayerStats.Update(deltaTime, Player.Position, Player.CollisionWidth, Player.CollisionHeight);
     }
 
     public override void Draw(SpriteBatch spriteBatch, GameTime gameTime) { }
@@ -615,11 +615,11 @@ public class GameplayScreen : Screen
 
             // The lantern placement layer is computed even when no lantern is held, but the ghost
             // lantern is drawn only when one is.
-            BlockLayer? lp = GetLanternPlacementLayer(_targetBlockX, _targetBlockY);
-            if (selected?.ItemId.StartsWith("Lantern") == true && lp.HasValue)
+            BlockLayer? lanternLayer = GetLanternPlacementLayer(_targetBlockX, _targetBlockY);
+            if (selected?.ItemId.StartsWith("Lantern") == true && lanternLayer.HasValue)
             {
                 var lanternWall = WorldRenderer3D?.GetWallItemTexture(selected.ItemId);
-                if (lanternWall != null) MiningOverlay.DrawGhostWallItem(spriteBatch, Camera3D, lanternWall, _targetBlockX, _targetBlockY, lp.Value);
+                if (lanternWall != null) MiningOverlay.DrawGhostWallItem(spriteBatch, Camera3D, lanternWall, _targetBlockX, _targetBlockY, lanternLayer.Value);
             }
         }
 
@@ -698,8 +698,8 @@ public class GameplayScreen : Screen
             .Set("inventory", Inventory)
             .Set("station", backBlock)
             .Set("queueManager", StationQueueManager)
-            .Set("stationX", (object)_targetBlockX)
-            .Set("stationY", (object)_targetBlockY);
+            .Set("stationX", _targetBlockX)
+            .Set("stationY", _targetBlockY);
         ScreenManager.ShowPopup("StationPopup", args);
         return true;
     }
