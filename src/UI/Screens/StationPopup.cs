@@ -312,7 +312,7 @@ namespace Buildaria.UI.Screens
                 // Fuel cost equals the recipe time in seconds, one fuel unit per second. A 12.5 s
                 // recipe needs a tank of at least 12.5.
                 var fuelColor = fuelLevel >= recipe.TimeSeconds ? Color.White * alpha : Color.OrangeRed * alpha;
-                Font.DrawString(spriteBatch, $"Fuel cost: {recipe.TimeSeconds:0.0}s  (tank: {fuelLevel:0}/{1000f:0})", new Vector2(x, y), fuelColor);
+                Font.DrawString(spriteBatch, $"Fuel cost: {recipe.TimeSeconds:0.0}s  (tank: {fuelLevel:0}/{StationQueueManager.MaxFuel:0})", new Vector2(x, y), fuelColor);
             }
         }
 
@@ -326,7 +326,7 @@ namespace Buildaria.UI.Screens
                 var fuelLevel = _currentQueue?.FuelLevel ?? 0f;
                 // The tank is shown against a fixed 1000 capacity. Above half it is green, above a
                 // fifth amber, otherwise red. 300/1000 gives 0.3, which is amber.
-                var fuelPct = Math.Clamp(fuelLevel / 1000f, 0f, 1f);
+                var fuelPct = Math.Clamp(fuelLevel / StationQueueManager.MaxFuel, 0f, 1f);
                 Font.DrawString(spriteBatch, "Fuel:", new Vector2(x, y), new Color(180, 180, 180) * alpha);
                 var fuelBarX = x + 44;
                 var fuelBarW = bounds.Width - 44 - ScrollbarWidth - 70;
@@ -346,7 +346,7 @@ namespace Buildaria.UI.Screens
                             : new Color(200, 60, 60);
                     spriteBatch.Draw(PixelTexture, new Rectangle(fuelTrack.X, fuelTrack.Y, fillW, fuelBarH), fillColor * alpha);
                 }
-                Font.DrawString(spriteBatch, $"{fuelLevel:0}/{1000f:0}", new Vector2(fuelTrack.Right + 4, y), Color.White * alpha);
+                Font.DrawString(spriteBatch, $"{fuelLevel:0}/{StationQueueManager.MaxFuel:0}", new Vector2(fuelTrack.Right + 4, y), Color.White * alpha);
                 // The hit area covers the whole fuel row, from the label to before the scrollbar,
                 // not just the track. It is only updated while fuel is drawn.
                 _fuelBarBounds = new Rectangle(x, y - 2, bounds.Width - ScrollbarWidth - 8, 18);
@@ -593,7 +593,7 @@ namespace Buildaria.UI.Screens
                 }
                 else if (UsesFuel && _currentQueue != null && _currentQueue.FuelLevel < (CurrentRecipe?.TimeSeconds ?? 0f))
                 {
-                    _message = $"Need {(CurrentRecipe!.TimeSeconds):0}s fuel ({_currentQueue.FuelLevel:0}/{1000f:0})";
+                    _message = $"Need {(CurrentRecipe!.TimeSeconds):0}s fuel ({_currentQueue.FuelLevel:0}/{StationQueueManager.MaxFuel:0})";
                 }
                 else
                 {
@@ -752,7 +752,7 @@ namespace Buildaria.UI.Screens
 
             // A tank at 1000 or more refuses fuel. Below that, the full fuel value is added even
             // if it goes past 1000.
-            if (_currentQueue.FuelLevel >= 1000f)
+            if (_currentQueue.FuelLevel >= StationQueueManager.MaxFuel)
             {
                 _message = "Fuel tank is full!";
                 _messageTimer = 2f;
