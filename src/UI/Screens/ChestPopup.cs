@@ -292,7 +292,7 @@ namespace Buildaria.UI.Screens
             
             // The chest grid is 5 * 54 = 270px wide, so in the 566px popup startX is content.X +
             // 148.
-            int startX = x + (contentBounds.Width - 5 * (SlotSize + SlotPadding)) / 2;
+            int startX = x + (contentBounds.Width - ChestSlotsPerRow * (SlotSize + SlotPadding)) / 2;
             int startY = y + 25;
             
             for (int row = 0; row < ChestRows; row++)
@@ -314,7 +314,7 @@ namespace Buildaria.UI.Screens
             int invStartY = invSeparatorY + 20;
             
             // The hotbar is fixed at 10 slots here, while the backpack uses 9 per row.
-            for (int col = 0; col < 10; col++)
+            for (int col = 0; col < Inventory.ToolbarSize; col++)
             {
                 int slotX = x + 15 + col * (SlotSize + SlotPadding);
                 
@@ -344,7 +344,7 @@ namespace Buildaria.UI.Screens
                     {
                         // Offset by 10 past the hotbar to match inventory storage, where backpack
                         // slot n is inventory slot 10 + n.
-                        return InventorySlotBase + 10 + slotIndex;
+                        return InventorySlotBase + Inventory.ToolbarSize + slotIndex;
                     }
                 }
             }
@@ -362,7 +362,7 @@ namespace Buildaria.UI.Screens
             int x = contentBounds.X;
             int y = contentBounds.Y;
 
-            int startX = x + (contentBounds.Width - 5 * (SlotSize + SlotPadding)) / 2;
+            int startX = x + (contentBounds.Width - ChestSlotsPerRow * (SlotSize + SlotPadding)) / 2;
             int startY = y + 25;
 
             Font.DrawString(spriteBatch, "Chest", 
@@ -388,20 +388,19 @@ namespace Buildaria.UI.Screens
                 new Rectangle(x + 15, separatorY, contentBounds.Width - 30, 2), 
                 new Color(80, 80, 80) * alpha);
 
-            int invSeparatorY = separatorY + 20;
+            int invStartY = separatorY + 20;
             Font.DrawString(spriteBatch, "Inventory", 
-                new Vector2(x + 15, invSeparatorY - 18), new Color(200, 200, 200) * alpha);
+                new Vector2(x + 15, invStartY - 18), new Color(200, 200, 200) * alpha);
 
-            for (int col = 0; col < 10; col++)
+            for (int col = 0; col < Inventory.ToolbarSize; col++)
             {
                 int slotX = x + 15 + col * (SlotSize + SlotPadding);
                 
-                int hotbarSlotIndex = col;
-                DrawSlot(spriteBatch, slotX, invSeparatorY, _inventory.GetSlot(hotbarSlotIndex), 
+                DrawSlot(spriteBatch, slotX, invStartY, _inventory.GetSlot(col), 
                     _inventory.SelectedSlot == col, mouse, alpha);
             }
             
-            int bpStartY = invSeparatorY + SlotSize + 10;
+            int bpStartY = invStartY + SlotSize + 10;
             int bpRows = (_inventory.BackpackSize + InventorySlotsPerRow - 1) / InventorySlotsPerRow;
             for (int row = 0; row < bpRows; row++)
             {
@@ -413,7 +412,7 @@ namespace Buildaria.UI.Screens
                     int slotX = x + 15 + col * (SlotSize + SlotPadding);
                     int slotY = bpStartY + row * (SlotSize + SlotPadding);
                     
-                    DrawSlot(spriteBatch, slotX, slotY, _inventory.GetSlot(10 + slotIndex), false, mouse, alpha);
+                    DrawSlot(spriteBatch, slotX, slotY, _inventory.GetSlot(Inventory.ToolbarSize + slotIndex), false, mouse, alpha);
                 }
             }
 
