@@ -246,8 +246,8 @@ namespace Buildaria.UI.Screens
                 return;
             }
 
-            bool leftDown = input.IsLeftMousePressed();
-            bool rightDown = input.IsRightMousePressed();
+            bool leftPressed = input.IsLeftMousePressed();
+            bool rightPressed = input.IsRightMousePressed();
 
             int slotIndex = GetSlotAtPosition(input.MouseX, input.MouseY, contentBounds, backpackView);
 
@@ -255,7 +255,7 @@ namespace Buildaria.UI.Screens
             _backpackScroll.Update(input, backpackView, GetBackpackScrollbarBounds(backpackView));
 
             // Left click: pick up or place items
-            if (leftDown)
+            if (leftPressed)
             {
                 if (_heldItem == null)
                 {
@@ -313,7 +313,7 @@ namespace Buildaria.UI.Screens
             }
 
             // Right click: place 1 item
-            if (rightDown && _heldItem != null && slotIndex >= 0)
+            if (rightPressed && _heldItem != null && slotIndex >= 0)
             {
                 Item target = _inventory.GetSlot(slotIndex);
                 if (target == null)
@@ -343,7 +343,7 @@ namespace Buildaria.UI.Screens
             }
 
             // Left-click held item on trash icon: initiate deletion
-            if (_heldItem != null && leftDown && _trashSlotBounds.Contains(input.MousePosition))
+            if (_heldItem != null && leftPressed && _trashSlotBounds.Contains(input.MousePosition))
             {
                 // Slot -2 marks the held item, not an inventory slot, as the delete target; -1
                 // means no delete is pending. ExecutePendingDelete relies on these two sentinels,
@@ -476,8 +476,7 @@ namespace Buildaria.UI.Screens
 
             // Draw backpack slots (clipped, scrollable)
             int rows = (_inventory.BackpackSize + SlotsPerRow - 1) / SlotsPerRow;
-            int contentHeight = rows * (SlotSize + SlotSpacing);
-            _backpackScroll.ContentHeight = contentHeight;
+            _backpackScroll.ContentHeight = rows * (SlotSize + SlotSpacing);
             _backpackScroll.ViewportHeight = backpackView.Height;
 
             for (int row = 0; row < rows; row++)
@@ -547,13 +546,13 @@ namespace Buildaria.UI.Screens
             DrawRectangle(spriteBatch, _trashSlotBounds, trashBg);
             DrawBorder(spriteBatch, _trashSlotBounds, trashBorder, 2);
             // Draw "X" in center
-            int txCX = _trashSlotBounds.X + _trashSlotBounds.Width / 2;
-            int txCY = _trashSlotBounds.Y + _trashSlotBounds.Height / 2;
+            int trashCenterX = _trashSlotBounds.X + _trashSlotBounds.Width / 2;
+            int trashCenterY = _trashSlotBounds.Y + _trashSlotBounds.Height / 2;
             Color xColor = (trashHovered && hasHeldItem)
                 ? new Color(255, 100, 100) * alpha
                 : new Color(160, 80, 80) * alpha;
             var xSize = Font.MeasureString("X");
-            Font.DrawString(spriteBatch, "X", new Vector2(txCX - xSize.X / 2, txCY - xSize.Y / 2), xColor);
+            Font.DrawString(spriteBatch, "X", new Vector2(trashCenterX - xSize.X / 2, trashCenterY - xSize.Y / 2), xColor);
 
             // Hover tooltip for trash slot
             if (trashHovered && _pendingDeleteSlot == -1)
@@ -663,11 +662,11 @@ namespace Buildaria.UI.Screens
                 CraftProgressHeight);
 
             // Trash slot - right side of footer
-            const int trashSlot = 40;
+            const int trashSlotSize = 40;
             _trashSlotBounds = new Rectangle(
-                contentBounds.Right - 15 - trashSlot,
-                footerY - FooterHeight + (FooterHeight - trashSlot) / 2,
-                trashSlot, trashSlot);
+                contentBounds.Right - 15 - trashSlotSize,
+                footerY - FooterHeight + (FooterHeight - trashSlotSize) / 2,
+                trashSlotSize, trashSlotSize);
 
             // Delete confirmation buttons
             const int confirmW = 55;
@@ -874,8 +873,7 @@ namespace Buildaria.UI.Screens
             Item hoveredItem = _inventory.GetSlot(hovered);
             if (hoveredItem == null) return;
 
-            string text = hoveredItem.Name;
-            DrawTooltip(spriteBatch, text, mouse.X + 14, mouse.Y + 14, alpha);
+            DrawTooltip(spriteBatch, hoveredItem.Name, mouse.X + 14, mouse.Y + 14, alpha);
         }
 
         private void DrawTooltip(SpriteBatch spriteBatch, string text, int x, int y, float alpha)
