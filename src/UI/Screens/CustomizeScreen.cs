@@ -352,10 +352,9 @@ namespace Buildaria.UI.Screens
             var oldScissor = spriteBatch.GraphicsDevice.ScissorRectangle;
             var oldRast    = spriteBatch.GraphicsDevice.RasterizerState;
             // One scissor RasterizerState is kept for the screen rather than made every frame.
-            var scissorRast = _scissorRasterizer;
             spriteBatch.GraphicsDevice.ScissorRectangle = _skinListClipBounds;
             spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp,
-                null, scissorRast);
+                null, _scissorRasterizer);
 
             for (int i = 0; i < _skinRowBounds.Count && i < _availableSkins.Count; i++)
             {

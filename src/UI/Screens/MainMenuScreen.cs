@@ -297,8 +297,7 @@ namespace Buildaria.UI.Screens
 			var prevScissor = spriteBatch.GraphicsDevice.ScissorRectangle;
 			var prevRast = spriteBatch.GraphicsDevice.RasterizerState;
 			spriteBatch.GraphicsDevice.ScissorRectangle = new Rectangle(panel.X + padding, (int)scrollY, (int)viewW, (int)viewH);
-			var scissorRast = _scissorRasterizer;
-			spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, null, scissorRast);
+			spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, null, _scissorRasterizer);
 
 			// Content is drawn shifted up by the scroll amount; the scissor hides what falls
 			// outside the view.
