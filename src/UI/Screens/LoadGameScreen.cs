@@ -177,8 +177,8 @@ public class LoadGameScreen : FullScreen
                 int dy = input.MouseY - _scrollDragStartMouseY;
                 // Pixels of content per pixel of thumb travel; with 174 maximum scroll over 174
                 // track pixels, moving the mouse by 10 scrolls 10.
-                float scrollDy = scrollableTrack > 0 ? maxScroll / scrollableTrack : 0f;
-                _scrollOffset = MathHelper.Clamp(_scrollDragStartOffset + dy * scrollDy, 0f, maxScroll);
+                float scrollPerPixel = scrollableTrack > 0 ? maxScroll / scrollableTrack : 0f;
+                _scrollOffset = MathHelper.Clamp(_scrollDragStartOffset + dy * scrollPerPixel, 0f, maxScroll);
             }
             else
             {
@@ -284,9 +284,9 @@ public class LoadGameScreen : FullScreen
         // Starfield background
         foreach (var (sx, sy, brightness) in _stars)
         {
-            int sp = (int)(brightness * alpha * 255);
-            if (sp <= 0) continue;
-            DrawRectangle(spriteBatch, new Rectangle((int)(sx * ScreenWidth), (int)(sy * ScreenHeight), brightness > 0.8f ? 2 : 1, brightness > 0.8f ? 2 : 1), new Color(sp, sp, sp, sp));
+            int shade = (int)(brightness * alpha * 255);
+            if (shade <= 0) continue;
+            DrawRectangle(spriteBatch, new Rectangle((int)(sx * ScreenWidth), (int)(sy * ScreenHeight), brightness > 0.8f ? 2 : 1, brightness > 0.8f ? 2 : 1), new Color(shade, shade, shade, shade));
         }
 
         string title = "Load Game";

@@ -123,21 +123,21 @@ namespace Buildaria.UI.Screens
         {
             var pad = 20;
             var rowH = 32;
-            var colW = 12;
+            var rowGap = 12;
             var x = contentBounds.X + pad;
             var w = contentBounds.Width - pad * 2;
             var y = contentBounds.Y + pad;
 
             Font.DrawString(spriteBatch, "World Name", new Vector2(x, y), Color.LightGray * alpha);
-            // Label rows advance by colW + 8 = 20 pixels; after a text box the step is rowH + colW
-            // = 44.
-            y += colW + 8;
+            // Label rows advance by rowGap + 8 = 20 pixels; after a text box the step is rowH +
+            // rowGap = 44.
+            y += rowGap + 8;
             _nameBox.Bounds = new Rectangle(x, y, w, rowH);
             _nameBox.Draw(spriteBatch, PixelTexture, Font, alpha);
-            y += rowH + colW;
+            y += rowH + rowGap;
 
             Font.DrawString(spriteBatch, "Seed (alphanumeric)", new Vector2(x, y), Color.LightGray * alpha);
-            y += colW + 8;
+            y += rowGap + 8;
 
             var randomW = 80;
             var gap = 8;
@@ -148,7 +148,7 @@ namespace Buildaria.UI.Screens
             _randomButton.Bounds = new Rectangle(x + w - randomW, y, randomW, rowH);
             _randomButton.Draw(spriteBatch, PixelTexture, Font, alpha);
 
-            y += rowH + colW + 10;
+            y += rowH + rowGap + 10;
 
             if (!string.IsNullOrEmpty(_errorMessage))
             {
