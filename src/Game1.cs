@@ -1044,7 +1044,7 @@ public class Game1 : Game
                 _screenManager.ClosePopup("PausePopup");
             else if (_screenManager.IsScreenVisible("Gameplay"))
             {
-                // Opening the pause menu also starts a save in the background.
+                // Opening the pause menu also saves the game.
                 SaveCurrentGame();
                 _screenManager.ShowPopup("PausePopup");
             }
