@@ -316,8 +316,7 @@ namespace Buildaria.World
             // Mark affected chunk dirty
             int cx = blockX / Chunk.Size;
             int cy = blockY / Chunk.Size;
-            Chunk chunk = _world.GetChunk(cx, cy);
-            if (chunk != null) chunk.MarkDirty();
+            _world.GetChunk(cx, cy)?.MarkDirty();
 
             // Mark the chunk above/below/left/right if the block is at their edge
             int localX = blockX % Chunk.Size;
